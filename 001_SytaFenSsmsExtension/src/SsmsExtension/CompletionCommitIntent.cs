@@ -1,0 +1,22 @@
+namespace SytaFen.SsmsExtension
+{
+    internal enum CompletionCommitIntent
+    {
+        Standard,
+        Keyword,
+        BuiltInFunction,
+        ObjectName,
+        Column,
+        ProcedureExecution,
+        AlterCategory,
+        AlterObjectTarget,
+        CreateTemplate,
+        CreateCategory,
+        SqlType,
+        LocalVariable,
+        SmartTemplate,
+        SmartJoin,
+        JoinKeywordOn,
+        JoinCondition,
+    }
+}

@@ -1,0 +1,11 @@
+namespace SytaFen.SsmsExtension
+{
+    internal enum CompletionPathOperation
+    {
+        DatabaseCall,
+        NetworkCall,
+        DiskIo,
+        FullParse,
+        UnboundedSort,
+    }
+}

@@ -1,0 +1,46 @@
+namespace SytaFen.SsmsExtension.DataScripting
+{
+    internal enum DataScriptStage
+    {
+        None,
+        Host,
+        Capture,
+        Metadata,
+        Validate,
+        Read,
+        Serialize,
+        Output,
+        Cancelled,
+        ContextChanged,
+    }
+
+    internal enum GridMenuState
+    {
+        None,
+        Captured,
+        CommandRunning,
+        Completed,
+        Invalidated,
+    }
+
+    internal enum GridDiscoveryStage
+    {
+        None,
+        MenuOpen,
+        NativeOwner,
+        WpfMenu,
+        Status,
+    }
+
+    internal enum GridInvalidation
+    {
+        None,
+        MenuClosed,
+        Replaced,
+        Unavailable,
+        SelectionChanged,
+        GenerationMismatch,
+        CaptureFailed,
+        Completed,
+    }
+}

@@ -1,0 +1,7 @@
+using SytaFen.Core.Metadata;
+using SytaFen.Core.Scanning;
+
+namespace SytaFen.Core.Completion
+{
+    public enum JoinConditionSuggestionKind { ForeignKey, ExactType, CompatibleTypeFamily }
+}

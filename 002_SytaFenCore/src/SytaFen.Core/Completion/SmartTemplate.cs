@@ -1,0 +1,27 @@
+using SytaFen.Core.Templates;
+
+namespace SytaFen.Core.Completion
+{
+    public enum SmartTemplateKind
+    {
+        Foreach,
+        While,
+        IfElse,
+        TryCatch,
+        Transaction,
+        SelectStarFrom,
+        UserDefined
+    }
+
+    public enum CompletionSideEffect
+    {
+        TextEdit,
+        QueryExecution,
+        DatabaseModification
+    }
+
+    public interface ICompletionSideEffectSink
+    {
+        void Record(CompletionSideEffect sideEffect);
+    }
+}

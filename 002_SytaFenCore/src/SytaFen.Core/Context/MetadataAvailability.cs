@@ -1,0 +1,9 @@
+namespace SytaFen.Core.Context
+{
+    public enum MetadataAvailability
+    {
+        Available,
+        HostUnavailable,
+        MalformedHostContext
+    }
+}
