@@ -12,6 +12,8 @@ namespace SytaFen.SsmsExtension.DataScripting
         Output,
         Cancelled,
         ContextChanged,
+        Ready,
+        Failed,
     }
 
     internal enum GridMenuState
@@ -21,6 +23,7 @@ namespace SytaFen.SsmsExtension.DataScripting
         CommandRunning,
         Completed,
         Invalidated,
+        Failed,
     }
 
     internal enum GridDiscoveryStage

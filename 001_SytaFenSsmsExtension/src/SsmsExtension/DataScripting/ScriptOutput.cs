@@ -72,7 +72,7 @@ namespace SytaFen.SsmsExtension.DataScripting
             public override void Write(byte[] buffer, int offset, int count)
             {
                 if (Bytes + count > limit) {
-                    throw new DataScriptException(UiText.Get("Generator.MemoryLimit"), DataScriptError.GenerationLimitExceeded);
+                    throw new DataScriptException(UiText.Get("Generator.MemoryLimit"), DataScriptError.MemoryLimit);
                 }
                 inner.Write(buffer, offset, count);
                 Bytes += count;

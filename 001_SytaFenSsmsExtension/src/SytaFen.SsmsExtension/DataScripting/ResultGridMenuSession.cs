@@ -73,7 +73,7 @@ Diagnostics.InvalidatedReason = GridInvalidation.None; State = GridMenuState.Com
 internal static bool IsGenerator(int command) { return command == 0x10B || command == 0x10E; }
 internal void Complete(long completedGeneration, bool success) {
 if (completedGeneration != generation) return; Release(success ? GridMenuState.Completed : GridMenuState.Failed,
-    success ? GridInvalidation.Completed : State == GridMenuState.Invalidated && Diagnostics.InvalidatedReason != 0 ? Diagnostics.InvalidatedReason : GridInvalidation.CommandFailed); Diagnostics.FailurePoisonPrevented = !success; Diagnostics.Publish(); }
+    success ? GridInvalidation.Completed : State == GridMenuState.Invalidated && Diagnostics.InvalidatedReason != 0 ? Diagnostics.InvalidatedReason : GridInvalidation.CaptureFailed); Diagnostics.FailurePoisonPrevented = !success; Diagnostics.Publish(); }
 internal void Close(long closingGeneration) {
 if (closingGeneration != generation || State != GridMenuState.Captured) return;
 Release(GridMenuState.None, GridInvalidation.MenuClosed); Diagnostics.Publish(); }

@@ -1,0 +1,9 @@
+namespace SytaFen.SsmsExtension.DataScripting
+{
+    internal enum ScriptOutputKind
+    {
+        None,
+        NewQuery,
+        File,
+    }
+}
