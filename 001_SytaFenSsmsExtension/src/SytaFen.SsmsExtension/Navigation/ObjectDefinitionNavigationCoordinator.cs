@@ -131,7 +131,7 @@ namespace SytaFen.SsmsExtension.Navigation
                         return ObjectNavigationOutcome.Unavailable;
                     }
 
-                    return ObjectNavigationOutcome.Opened;
+                    return ObjectNavigationOutcome.OpenedDefinition;
                 }
                 catch (OperationCanceledException)
                 {

@@ -44,7 +44,7 @@ namespace SytaFen.SsmsExtension.Navigation
       }
     }
 
-    internal void RecordFailure(string stage, Exception exception)
+    internal void RecordFailure(string stage, Exception exception = null)
     {
       lock (gate)
       {

@@ -701,6 +701,7 @@ namespace SytaFen.SsmsExtension.Navigation
 
     /// <summary>Underline format for object-link marking.</summary>
     [Export(typeof(EditorFormatDefinition))]
+    [ClassificationType(ClassificationTypeNames = SqlObjectNavigationController.MarkerType)]
     [Name(SqlObjectNavigationController.MarkerType)]
     [UserVisible(false)]
     internal sealed class SqlObjectNavigationMarkerFormatDefinition
