@@ -14,10 +14,8 @@ using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Utilities;
 using SytaFen.Core.Completion;
 using SytaFen.Core.Context;
-using SytaFen.SsmsExtension.Completion;
-using SytaFen.SsmsExtension.Completion.Presentation;
 using SytaFen.SsmsExtension.Metadata;
-using DiagnosticsRuntime = SytaFen.SsmsExtension.Diagnostics.ExtensionRuntimeDiagnostics;
+using DiagnosticsRuntime = SytaFen.SsmsExtension.DiagnosticsRuntime;
 using Task = System.Threading.Tasks.Task;
 
 namespace SytaFen.SsmsExtension

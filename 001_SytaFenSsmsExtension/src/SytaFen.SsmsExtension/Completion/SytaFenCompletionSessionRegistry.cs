@@ -8,7 +8,6 @@ using SytaFen.Core.Completion;
 using SytaFen.Core.Context;
 using SytaFen.Core.Creation;
 using SytaFen.Core.Metadata;
-using SytaFen.SsmsExtension.Diagnostics;
 
 namespace SytaFen.SsmsExtension
 {

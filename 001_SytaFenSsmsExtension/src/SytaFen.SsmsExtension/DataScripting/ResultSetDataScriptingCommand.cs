@@ -10,7 +10,6 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using SytaFen.Core.DataScripting;
 using SytaFen.Core.Localization;
-using SytaFen.SsmsExtension.Features;
 
 namespace SytaFen.SsmsExtension.DataScripting
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.VisualStudio.Text.Editor;
 using SytaFen.Core.Context;
 using SytaFen.Core.Metadata;
-using SytaFen.SsmsExtension.Context;
 
 namespace SytaFen.SsmsExtension.Navigation
 {
