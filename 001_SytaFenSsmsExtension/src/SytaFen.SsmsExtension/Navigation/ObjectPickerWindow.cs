@@ -47,7 +47,7 @@ namespace SytaFen.SsmsExtension.Navigation
             MinWidth = 420;
             MinHeight = 320;
             ShowInTaskbar = false;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
             FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             FontSize = 13;
             SetResourceReference(BackgroundProperty, SystemColors.WindowBrushKey);
