@@ -17,6 +17,7 @@ namespace SytaFen.SsmsExtension.Reliability
         Insights,
         DataScriptGenerator,
         GridProgress,
+        SaveFile,
     }
 
     /// <summary>
