@@ -23,7 +23,7 @@ namespace SytaFen.SsmsExtension.DataScripting
         internal async Task ReadAsync(ScriptObject table, IReadOnlyList<ScriptColumn> columns, int maximumRows,
             Func<Func<int, object>, bool> row, CancellationToken token)
         {
-            var plan = new DataReadPlan(DataReadKind.Generate, DataReadRendering.Select(table, columns, maximumRows), columns, maximumRows);
+            var plan = new DataReadPlan(DataReadRendering.Select(table, columns, maximumRows), DataReadKind.Generate, columns, maximumRows);
             using (ISsmsMetadataSession session = await new SsmsMetadataSessionAdapter(new SsmsMetadataSessionBroker(
                 new SsmsHostManagedMetadataSessionSource()), null).TryOpenAsync(request, token).ConfigureAwait(false))
             {
