@@ -116,7 +116,7 @@ internal static class DeclareCompletionContext
         return tokens
             .Where(item => item.TokenType != TSqlTokenType.WhiteSpace &&
                            item.TokenType != TSqlTokenType.SingleLineComment &&
-                           item.TokenType != TSqlTokenType.MultiLineComment &&
+                           item.TokenType != TSqlTokenType.MultilineComment &&
                            item.TokenType != TSqlTokenType.EndOfFile)
             .Select(item => item.Text ?? string.Empty)
             .ToList();

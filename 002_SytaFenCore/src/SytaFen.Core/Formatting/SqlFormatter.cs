@@ -774,7 +774,7 @@ namespace SytaFen.Core.Formatting
                 if (upper == "SELECT")
                 {
                     StartQuery();
-                    if (options.SelectItems == SqlFormattingSelectLayout.Multiline)
+                    if (options.SelectItems == SqlFormattingListLayout.Multiline)
                     {
                         pendingBreak = CurrentQuery.BaseIndent + 1;
                     }
@@ -1035,7 +1035,7 @@ namespace SytaFen.Core.Formatting
                         && (CurrentQuery.Region == QueryRegion.GroupBy
                             || CurrentQuery.Region == QueryRegion.OrderBy
                             || (CurrentQuery.Region == QueryRegion.Select
-                                && options.SelectItems == SqlFormattingSelectLayout.Multiline));
+                                && options.SelectItems == SqlFormattingListLayout.Multiline));
                 }
             }
 

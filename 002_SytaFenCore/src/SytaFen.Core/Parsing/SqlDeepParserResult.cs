@@ -5,45 +5,6 @@ using System.Collections.ObjectModel;
 namespace SytaFen.Core.Parsing
 {
     /// <summary>
-    /// A resolved identifier qualifier from a deep SQL parse.
-    /// </summary>
-    public sealed class SqlAliasBinding
-    {
-        internal SqlAliasBinding(
-            string alias,
-            string? server,
-            string? database,
-            string? schema,
-            string table,
-            int scopeStart,
-            int scopeLength)
-        {
-            Alias = string.IsNullOrWhiteSpace(alias)
-                ? throw new ArgumentException("Alias is required.", nameof(alias))
-                : alias;
-            Server = server;
-            Database = database;
-            Schema = schema;
-            Table = string.IsNullOrWhiteSpace(table)
-                ? throw new ArgumentException("Table is required.", nameof(table))
-                : table;
-            ScopeStart = scopeStart;
-            ScopeLength = scopeLength;
-        }
-
-        public string Alias { get; }
-        public string? Server { get; }
-        public string? Database { get; }
-        public string? Schema { get; }
-        public string Table { get; }
-        public int ScopeStart { get; }
-        public int ScopeLength { get; }
-
-        public bool Contains(int position) =>
-            position >= ScopeStart && position <= checked(ScopeStart + ScopeLength);
-    }
-
-    /// <summary>
     /// Offset-bearing source-map projection used by lexical context.
     /// </summary>
     public sealed class SqlAliasMap

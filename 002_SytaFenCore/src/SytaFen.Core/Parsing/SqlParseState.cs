@@ -1,0 +1,4 @@
+namespace SytaFen.Core.Parsing
+{
+    public enum SqlParseState { Complete, Incomplete, Invalid, Disposed }
+}
