@@ -1,4 +1,4 @@
-namespace SytaFen.SsmsExtension
+namespace SytaFen.Core.Completion
 {
     internal enum CompletionCommitIntent
     {
@@ -18,5 +18,9 @@ namespace SytaFen.SsmsExtension
         SmartJoin,
         JoinKeywordOn,
         JoinCondition,
+        QualifiedObject = ObjectName,
+        StoredProcedure = ProcedureExecution,
+        JoinKeyword = JoinKeywordOn,
+        AlterBehavior = AlterObjectTarget,
     }
 }

@@ -593,7 +593,7 @@ namespace SytaFen.Core.Completion
                     applicableStart,
                     applicableLength,
                     applicableText);
-                if (validation != CompletionEditPlanValidation.Valid)
+                if (validation != CompletionEditPlanRejection.None)
                 {
                     InvalidateUnsafe();
                     plan = null;
@@ -660,7 +660,7 @@ namespace SytaFen.Core.Completion
                     applicableStart,
                     applicableLength,
                     applicableText);
-                if (validation != CompletionEditPlanValidation.Valid)
+                if (validation != CompletionEditPlanRejection.None)
                 {
                     InvalidateUnsafe();
                     plan = null;

@@ -3,5 +3,5 @@ using SytaFen.Core.Scanning;
 
 namespace SytaFen.Core.Completion
 {
-    public enum JoinConditionSuggestionKind { ForeignKey, ExactType, CompatibleTypeFamily }
+    public enum JoinConditionSuggestionKind { ForeignKey, ExactColumn, CompatibleColumn }
 }

@@ -5,7 +5,7 @@ namespace SytaFen.Core.Completion
 {
     public sealed class ManualKeywordCasingService
     {
-        public bool TryCreateEdit(string text, int terminatorStart, KeywordCaseStyle style, out CompletionEdit edit)
+        public bool TryCreateEdit(string text, int terminatorStart, KeywordCaseStyle style, ref CompletionEdit edit)
         {
             edit = null;
             if (text == null

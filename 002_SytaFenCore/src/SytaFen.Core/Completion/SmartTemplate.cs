@@ -1,5 +1,3 @@
-using SytaFen.Core.Templates;
-
 namespace SytaFen.Core.Completion
 {
     public enum SmartTemplateKind

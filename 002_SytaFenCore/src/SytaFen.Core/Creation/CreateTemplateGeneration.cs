@@ -19,7 +19,11 @@ namespace SytaFen.Core.Creation
         DmlInsteadOfTrigger,
         DatabaseDdlTrigger,
         Index,
-        Sequence
+        Sequence,
+        EventNotification,
+        ExternalTable,
+        ColumnMasterKey,
+        ColumnEncryptionKey
     }
 
     public enum CreateBatchDisposition

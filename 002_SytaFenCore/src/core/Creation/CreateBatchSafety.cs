@@ -3,10 +3,10 @@ namespace SytaFen.Core.Creation
     public static class CreateBatchSafety
     {
         public static bool RequiresOwnBatch(CreateTemplateKind kind) =>
-            kind == CreateTemplateKind.Procedure ||
+            kind == CreateTemplateKind.StoredProcedure ||
             kind == CreateTemplateKind.View ||
-            kind == CreateTemplateKind.Function ||
-            kind == CreateTemplateKind.Trigger ||
+            kind == CreateTemplateKind.ScalarFunction || kind == CreateTemplateKind.InlineTableValuedFunction || kind == CreateTemplateKind.MultiStatementTableValuedFunction ||
+            kind == CreateTemplateKind.DmlAfterTrigger || kind == CreateTemplateKind.DmlInsteadOfTrigger || kind == CreateTemplateKind.DatabaseDdlTrigger ||
             kind == CreateTemplateKind.EventNotification ||
             kind == CreateTemplateKind.ExternalTable ||
             kind == CreateTemplateKind.ColumnMasterKey ||
