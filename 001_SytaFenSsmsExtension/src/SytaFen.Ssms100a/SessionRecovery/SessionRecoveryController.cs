@@ -60,7 +60,7 @@ namespace SytaFen.SsmsExtension.SessionRecovery
                 {
                     restoring = false;
                     if (result is {
-                        LoadStatus: SessionRecoveryLoadStatus.Loaded,
+                        LoadStatus: SessionRecoveryLoadStatus.Success,
                         Failure: null }
                         && result.RestoreCompletedCount == result.RestoreRequestedCount)
                     { startupSnapshotProtected = false; }
@@ -86,7 +86,7 @@ namespace SytaFen.SsmsExtension.SessionRecovery
             debouncer.Cancel();
             if (!writable) { return; }
             using var timeoutSource = new CancellationTokenSource(timeout);
-            var capture = CaptureAsync(SessionRecoveryCaptureReason.Shutdown, timeoutSource.Token);
+            var capture = CaptureAsync(SessionRecoveryCaptureReason.ShutdownLive, timeoutSource.Token);
             try
             {
                 if (await Task.WhenAny(capture, Task.Delay(timeout, CancellationToken.None)).ConfigureAwait(false) == capture)

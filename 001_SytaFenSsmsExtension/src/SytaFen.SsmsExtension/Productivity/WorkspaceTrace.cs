@@ -76,7 +76,7 @@ namespace SytaFen.SsmsExtension.Productivity
                 load = publication = state;
                 rejection = reason;
                 currentVersion = version;
-                loadCompleted = state == WorkspaceLoadState.Available || state == WorkspaceLoadState.Unavailable;
+                loadCompleted = state == WorkspaceLoadState.Loaded || state == WorkspaceLoadState.Unavailable;
             }
         }
 

@@ -403,7 +403,7 @@ namespace SytaFen.SsmsExtension.Productivity
             WorkspacePreviewKind kind =
                 title == "SytaFen: INSERT Draft" ? WorkspacePreviewKind.Insert
                 : title == "SytaFen: UPDATE Draft" ? WorkspacePreviewKind.Update
-                : title == "SytaFen: Insert Columns" ? WorkspacePreviewKind.Column
+                : title == "SytaFen: Insert Columns" ? WorkspacePreviewKind.ColumnList
                 : wholeDocument
                     ? title.IndexOf(
                         "qualif",
