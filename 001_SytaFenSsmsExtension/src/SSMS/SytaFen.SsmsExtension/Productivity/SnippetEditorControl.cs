@@ -84,7 +84,7 @@ namespace SytaFen.SsmsExtension.Productivity
                 var snippet = new SqlUserSnippet { Shortcut = shortcut.Text.Trim(), Title = title.Text.Trim(), Body = body.Text };
                 var edited = (list.SelectedItem as SqlUserSnippet)?.Shortcut;
                 var copy = Copy();
-                copy.Snippets.RemoveAll(item => Same(item, edited) || Same(item, snippet.Shortcut));
+                copy.Snippets.RemoveAll(item => Same(item, edited));
                 copy.Snippets.Add(snippet);
                 await StoreAsync(copy);
                 list.SelectedItem = profile.Snippets.FirstOrDefault(item => Same(item, snippet.Shortcut));
