@@ -60,7 +60,7 @@ namespace SytaFen.SsmsExtension.SessionRecovery
                 {
                     restoring = false;
                     if (result is {
-                        LoadStatus: SessionRecoveryLoadStatus.Loaded,
+                        LoadStatus: SessionRecoveryLoadStatus.Success,
                         Failure: null }
                         && result.RestoreCompletedCount == result.RestoreRequestedCount)
                     { startupSnapshotProtected = false; }

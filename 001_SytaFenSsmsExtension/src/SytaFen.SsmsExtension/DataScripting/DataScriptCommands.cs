@@ -245,7 +245,7 @@ internal static class DataScriptCommands
 
             var item = await details.GetObjectDetailsAsync(stamp, selected.Id, token);
             if (scope != null && !scope.IsCurrent()) throw new OperationCanceledException();
-            if (item.State != MetadataLoadState.Loaded) throw new InvalidOperationException(UiText.Get("Generator.ColumnsUnavailable"));
+            if (item.State != MetadataLoadState.Available) throw new InvalidOperationException(UiText.Get("Generator.ColumnsUnavailable"));
             return (IReadOnlyList<ScriptColumn>)item.Columns.OrderBy(column => column.Ordinal).Select(ScriptColumn.FromMetadata).ToArray();
         }
         return new DataScriptContext(tables, LoadColumns, new DataReadService(request),
@@ -293,7 +293,7 @@ internal sealed class DataScriptMetadataContext
     internal MetadataSnapshot Resolve(MetadataConnectionRequest request)
     {
         if (request == null) return null;
-        if (snapshots.TryGetCompatible(request.ContextStamp, out var cached) && cached.State == MetadataLoadState.Loaded)
+        if (snapshots.TryGetCompatible(request.ContextStamp, out var cached) && cached.State == MetadataLoadState.Available)
         {
             pendingKey = null;
             return cached.ForCompatibleContext(request.ContextStamp);

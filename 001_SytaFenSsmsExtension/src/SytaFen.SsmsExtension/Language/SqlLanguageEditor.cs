@@ -228,7 +228,7 @@ internal static class SqlLanguageMetadata
 		var names = tokens.Skip(Math.Max(0, tokens.Count - 24))
 			.Select(token => SqlLanguageTokens.Name(token.Text)).ToArray();
 		int[] ids = query.RequiredObjectIds.Concat(snapshot.Objects.Where(item => (item.Kind == MetadataObjectKind.View ||
-			item.Kind == MetadataObjectKind.TableFunction ||
+			item.Kind == MetadataObjectKind.TableValuedFunction ||
 			item.Kind == MetadataObjectKind.ScalarFunction) && names.Contains(item.Name, StringComparer.OrdinalIgnoreCase)).Select(item => item.Id))
 			.Distinct().Take(16).ToArray();
 		var columns = snapshot.Columns.ToList();

@@ -174,27 +174,26 @@ internal sealed class ProcedureSignatureTrace : IMetadataProcedureSignatureAcqui
                                          !string.Equals(value.FailureStage, "BATCH_ACQUISITION", StringComparison.Ordinal);
             switch (outcome)
             {
-                case MetadataProcedureSignatureAcquisitionOutcome.Returned:
+                case MetadataProcedureSignatureAcquisitionOutcome.Succeeded:
                     if (!hasMoreSpecificFailure)
                     {
                         value.FailureStage = "none";
                     }
 
                     break;
-                case MetadataProcedureSignatureAcquisitionOutcome.TimedOutAppLocal:
+                case MetadataProcedureSignatureAcquisitionOutcome.TimedOut:
                     value.FailureStage = "ACQUISITION_TIMEOUT";
                     value.UnderlyingLoadCancelled = true;
                     value.CancellationSource = "underlying";
                     break;
-                case MetadataProcedureSignatureAcquisitionOutcome.InvalidNullResult:
-                case MetadataProcedureSignatureAcquisitionOutcome.InvalidResource:
-                case MetadataProcedureSignatureAcquisitionOutcome.InvalidCount:
+                case MetadataProcedureSignatureAcquisitionOutcome.ReturnedNull:
+                case MetadataProcedureSignatureAcquisitionOutcome.InvalidResult:
                     if (!hasMoreSpecificFailure)
                     {
                         value.FailureStage = "ACQUISITION_RESULT_VALIDATION";
                     }
                     break;
-                case MetadataProcedureSignatureAcquisitionOutcome.Cancelled:
+                case MetadataProcedureSignatureAcquisitionOutcome.CallerCancelled:
                     if (!hasMoreSpecificFailure)
                     {
                         value.FailureStage = "BATCH_TASK_CANCELLED";
@@ -387,7 +386,7 @@ internal sealed class ProcedureSignatureTrace : IMetadataProcedureSignatureAcqui
             latest.StoreCount = storeCount;
             latest.SignatureState = signature is null ? "not-found" : signature.State.ToString();
             latest.LookupRejectionReason = lookup.State.ToString();
-            if (lookup.State == ProcedureSignatureLookupState.Found)
+            if (lookup.State == ProcedureSignatureLookupState.Available)
             {
                 latest.FailureStage = "none";
             }

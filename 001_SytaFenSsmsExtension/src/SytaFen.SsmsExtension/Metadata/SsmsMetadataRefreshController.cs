@@ -381,7 +381,7 @@ internal sealed class SsmsMetadataRefreshController : IMetadataRefreshController
                                     inner => acquisition.AcquireAsync(request, inner),
                                     token)
                                 .ConfigureAwait(false);
-                            return result.State == MetadataLoadState.AvailableMissing;
+                            return result.State == MetadataLoadState.Available;
                         },
                         cancellation.Token)
                     .ConfigureAwait(false);

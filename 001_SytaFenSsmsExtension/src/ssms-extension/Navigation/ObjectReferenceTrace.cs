@@ -66,7 +66,7 @@ namespace SytaFen.SsmsExtension.Navigation
       lock (gate)
       {
         current.ElapsedMilliseconds = Math.Max(0, elapsedMilliseconds);
-        if (outcome == MetadataObjectReferenceAcquisitionOutcome.Started)
+        if (outcome == MetadataObjectReferenceAcquisitionOutcome.Entered)
         {
           current.AcquisitionStarted = true;
           return;
@@ -148,9 +148,9 @@ namespace SytaFen.SsmsExtension.Navigation
           return "invalid-result";
         case MetadataObjectReferenceAcquisitionOutcome.TimedOut:
           return "timeout";
-        case MetadataObjectReferenceAcquisitionOutcome.Cancelled:
+        case MetadataObjectReferenceAcquisitionOutcome.CallerCancelled:
           return "cancelled";
-        case MetadataObjectReferenceAcquisitionOutcome.ProviderFaulted:
+        case MetadataObjectReferenceAcquisitionOutcome.Faulted:
           return "provider-fault";
         default:
           return "none";

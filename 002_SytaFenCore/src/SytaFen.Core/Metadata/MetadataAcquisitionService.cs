@@ -57,7 +57,7 @@ namespace SytaFen.Core.Metadata
                 }
                 catch (Exception) when (!cancellationToken.IsCancellationRequested)
                 {
-                    return MetadataSnapshot.Unavailable(request.ContextStamp, MetadataFailureKind.ProviderFailure, "catalog");
+                    return MetadataSnapshot.Unavailable(request.ContextStamp, MetadataFailureKind.ProviderFailed, "catalog");
                 }
             }
         }
@@ -94,7 +94,7 @@ namespace SytaFen.Core.Metadata
                 }
                 catch (Exception) when (!cancellationToken.IsCancellationRequested)
                 {
-                    return MetadataDefinitionResult.Unavailable(objectId, MetadataFailureKind.ProviderFailure);
+                    return MetadataDefinitionResult.Unavailable(objectId, MetadataFailureKind.ProviderFailed);
                 }
             }
         }
@@ -109,7 +109,7 @@ namespace SytaFen.Core.Metadata
 
             cancellationToken.ThrowIfCancellationRequested();
             if (!(provider is IMetadataDetailProvider detailProvider))
-                return MetadataObjectDetails.Unavailable(objectId, MetadataFailureKind.ProviderFailure, "object-details");
+                return MetadataObjectDetails.Unavailable(objectId, MetadataFailureKind.ProviderFailed, "object-details");
 
             using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
@@ -139,7 +139,7 @@ namespace SytaFen.Core.Metadata
                 }
                 catch (Exception) when (!cancellationToken.IsCancellationRequested)
                 {
-                    return MetadataObjectDetails.Unavailable(objectId, MetadataFailureKind.ProviderFailure, "object-details");
+                    return MetadataObjectDetails.Unavailable(objectId, MetadataFailureKind.ProviderFailed, "object-details");
                 }
             }
         }

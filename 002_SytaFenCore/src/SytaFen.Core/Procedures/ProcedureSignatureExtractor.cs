@@ -88,7 +88,7 @@ namespace SytaFen.Core.Procedures
                 ParsedProcedureDefinition parsedDefinition;
                 if (definition != null &&
                     definition.ObjectId == objectId &&
-                    definition.State == MetadataDefinitionState.Available &&
+                    definition.State == MetadataLoadState.Available &&
                     this.definitionParser.TryParse(definition.Definition, out parsedDefinition) &&
                     IdentityMatches(identity, parsedDefinition) &&
                     ParametersMatch(catalogParameters, parsedDefinition.Parameters))

@@ -60,9 +60,9 @@ namespace SytaFen.Core.Context
             var hasMalformedField = isMalformed || identifierMalformed || nameMalformed || loginMalformed || fieldMalformed;
 
             var availability = hasMalformedField
-                ? MetadataAvailability.Malformed
+                ? MetadataAvailability.MalformedHostContext
                 : string.IsNullOrEmpty(normalizedServer) || string.IsNullOrEmpty(normalizedDatabaseIdentifier) || string.IsNullOrEmpty(normalizedDatabaseName) || string.IsNullOrEmpty(normalizedLogin) || string.IsNullOrEmpty(normalizedUser)
-                    ? MetadataAvailability.Missing
+                    ? MetadataAvailability.HostUnavailable
                     : MetadataAvailability.Available;
 
             return new ConnectionContextInfo(normalizedServer, normalizedDatabaseIdentifier, normalizedDatabaseName, normalizedLogin, normalizedUser, availability);

@@ -31,7 +31,7 @@ namespace SytaFen.SsmsExtension.SessionRecovery
             {
                 interaction.ShowMessage(UiText.Get("Session.NoSnapshot")); return;
             }
-            if (result.LoadStatus != SessionRecoveryLoadStatus.Loaded)
+            if (result.LoadStatus != SessionRecoveryLoadStatus.Success)
             {
                 interaction.ShowMessage(UiText.Get("Session.ReadFailed"), true); return;
             }

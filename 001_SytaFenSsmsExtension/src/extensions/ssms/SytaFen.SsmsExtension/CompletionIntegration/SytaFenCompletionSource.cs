@@ -202,7 +202,7 @@ namespace SytaFen.SsmsExtension
                         .IsInitialSelectPrefixOpening(snapshot, triggerLocation.Position, options.MinimumPrefixLength);
                     bool forceKnownQualifierCompletion = tokenStart > 0 && snapshot[tokenStart - 1] == '.'
                         && metadataSnapshots.TryGetCompatible(contextSnapshot.Stamp, out SytaFen.Core.Metadata.MetadataSnapshot cachedMetadata)
-                        && cachedMetadata.State == SytaFen.Core.Metadata.MetadataLoadState.Ready;
+                        && cachedMetadata.State == SytaFen.Core.Metadata.MetadataLoadState.Available;
 
                     return new CompletionStartData(forceInitialQualifierCompletion || forceKnownQualifierCompletion
                         ? CompletionParticipation.ExclusivelyProvidesItems

@@ -1,0 +1,9 @@
+using System;
+
+namespace SytaFen.Core.Metadata.Caching
+{
+    public interface IMetadataCacheClock
+    {
+        DateTimeOffset UtcNow { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SytaFen.Core.Navigation;
+
+public enum SqlObjectReferenceKind
+{
+    TableOrView,
+    StoredProcedure,
+    ScalarFunction,
+    TableValuedFunction,
+    Sequence
+}
