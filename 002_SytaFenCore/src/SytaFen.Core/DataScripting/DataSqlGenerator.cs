@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using SytaFen.Core.Completion;
 using SytaFen.Core.Localization;
-using SytaFen.Core.SqlParsing;
 
 namespace SytaFen.Core.DataScripting;
 

@@ -43,6 +43,8 @@ namespace SytaFen.Core.Language
             return result.ToArray();
         }
 
+        public static string QualifiedName(params string[] parts) => QualifiedName((System.Collections.Generic.IEnumerable<string>)parts);
+
         public static string QualifiedName(System.Collections.Generic.IEnumerable<string> parts)
         {
             return string.Join(".", parts.Select(part => part.StartsWith("@", System.StringComparison.Ordinal) ? part : Core.Completion.DatabaseObjectCompletionService.QuoteIdentifier(part)));

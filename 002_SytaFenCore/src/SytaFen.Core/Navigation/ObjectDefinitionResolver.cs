@@ -30,9 +30,9 @@ public sealed class ObjectDefinitionResolver
         {
             return new ObjectDefinitionResolution(
                 null,
-                lexicalAccepted: true,
+                lexicalContextAccepted: true,
                 safeSnapshotAccepted: safe,
-                candidateCount: 0,
+                metadataMatchCount: 0,
                 reference.IsCrossDatabase);
         }
 
@@ -60,15 +60,12 @@ public sealed class ObjectDefinitionResolver
         var target = candidates[0];
         return new ObjectDefinitionResolution(
             new ObjectDefinitionTarget(
-                ObjectId: target.Object.Id,
-                Kind: target.Object.Kind,
-                SchemaName: target.Schema.Name,
-                ObjectName: target.Object.Name,
-                TextStart: reference.Start,
-                TextLength: reference.Length,
-                Line: 0,
-                Column: string.Empty,
-                DisplayLabel: string.Empty),
+                objectId: target.Object.Id,
+                kind: target.Object.Kind,
+                schemaName: target.Schema.Name,
+                objectName: target.Object.Name,
+                referenceStart: reference.Start,
+                referenceLength: reference.Length),
             true,
             true,
             1,

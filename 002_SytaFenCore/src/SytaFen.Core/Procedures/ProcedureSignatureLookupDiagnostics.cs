@@ -3,15 +3,15 @@ namespace SytaFen.Core.Procedures
 {
     public sealed class ProcedureSignatureLookupDiagnostics
     {
-        internal ProcedureSignatureLookupDiagnostics(ProcedureSignatureLookupState state, bool keyPresent, bool tabIdMatched, bool connectionVersionMatched, Nullable<long> storedSnapshotVersion, long requestedSnapshotVersion, Nullable<long> storedConnectionVersion, long requestedConnectionVersion)
+        internal ProcedureSignatureLookupDiagnostics(ProcedureSignatureLookupState state, bool hasSignature, bool hasAnySignatureForObject, bool versionMatches, Nullable<long> signatureVersion, long requestedVersion, Nullable<long> signatureConnectionVersion, long requestedConnectionVersion)
         {
             this.State = state;
-            this.KeyPresent = keyPresent;
-            this.TabIdMatched = tabIdMatched;
-            this.ConnectionVersionMatched = connectionVersionMatched;
-            this.StoredSnapshotVersion = storedSnapshotVersion;
-            this.RequestedSnapshotVersion = requestedSnapshotVersion;
-            this.StoredConnectionVersion = storedConnectionVersion;
+            this.KeyPresent = hasSignature;
+            this.TabIdMatched = hasAnySignatureForObject;
+            this.ConnectionVersionMatched = versionMatches;
+            this.StoredSnapshotVersion = signatureVersion;
+            this.RequestedSnapshotVersion = requestedVersion;
+            this.StoredConnectionVersion = signatureConnectionVersion;
             this.RequestedConnectionVersion = requestedConnectionVersion;
         }
 
