@@ -476,7 +476,7 @@ namespace SytaFen.Core.Completion
         private static JoinConditionCompletionResult Empty(int start, int length, bool contextDetected, int sourceCount = 0)
         {
             return new JoinConditionCompletionResult(start, length, Array.Empty<JoinConditionSuggestion>(),
-                new JoinConditionCompletionDiagnostics(contextDetected, sourceCount));
+                new JoinConditionCompletionDiagnostics(contextDetected, sourceCount, 0, 0, 0));
         }
 
         private sealed class ResolvedSource
