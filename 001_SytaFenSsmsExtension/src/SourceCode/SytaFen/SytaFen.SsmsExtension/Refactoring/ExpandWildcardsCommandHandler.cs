@@ -52,7 +52,7 @@ internal sealed class ExpandWildcardsCommandHandler
             expectedContext,
             formattingOptions,
             cancellationToken,
-            targetDefaultSchemaName: "dbo").ConfigureAwait(false);
+            defaultSchema: "dbo").ConfigureAwait(false);
         WildcardTrace.Record(expansion);
         return expansion.HasEdit
             ? ExpandWildcardsCommandPlan.Ready(expansion)

@@ -584,7 +584,7 @@ namespace SytaFen.SsmsExtension
                     version => IsDocumentVersionCurrent(version),
                     token,
                     "dbo",
-                    isCurrent: stamp => contextRegistry.TryAcceptCurrent(
+                    isEditorContextCurrent: stamp => contextRegistry.TryAcceptCurrent(
                         stamp, out SytaFen.Core.Context.EditorContextSnapshot _)).ConfigureAwait(false);
             }
             IReadOnlyList<SytaFen.Core.Completion.JoinConditionSuggestion> joinConditionSuggestions =
@@ -674,9 +674,9 @@ namespace SytaFen.SsmsExtension
                         version => IsDocumentVersionCurrent(version),
                         token,
                         "dbo",
-                        isCurrent: stamp => contextRegistry.TryAcceptCurrent(
+                        isEditorContextCurrent: stamp => contextRegistry.TryAcceptCurrent(
                             stamp, out SytaFen.Core.Context.EditorContextSnapshot _),
-                        matching: state.Options.CompletionMatching).ConfigureAwait(false);
+                        matchingMode: state.Options.CompletionMatching).ConfigureAwait(false);
                     columnSuggestions = columns.Suggestions.ToArray();
                     columnDiagnostics = columns.Diagnostics;
                     // A typed operand that exactly names a column is a complete predicate context
