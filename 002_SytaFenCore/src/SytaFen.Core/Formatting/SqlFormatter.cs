@@ -839,7 +839,7 @@ namespace SytaFen.Core.Formatting
                 {
                     if (IsMultilineList)
                     {
-                        if (options.CommaStyle == SqlFormattingCommaStyle.Leading)
+                        if (options.CommaStyle != SqlFormattingCommaStyle.Leading)
                         {
                             pendingBreak = CurrentQuery.BaseIndent + 1;
                         }
