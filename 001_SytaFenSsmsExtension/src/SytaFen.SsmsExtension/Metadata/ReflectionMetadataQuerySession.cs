@@ -317,7 +317,7 @@ namespace SytaFen.SsmsExtension.Metadata
                     TryCancel(providerCommand);
                 }))
                 {
-                    CompletionCommitSideEffectScope.Record(CompletionSideEffect.MetadataRefresh);
+                    CompletionCommitSideEffectScope.Record(CompletionSideEffect.QueryExecution);
                     failureStage = DetailQueryFailureStage.ExecuteReader;
                     DiagnosticsRuntime.DetailQueries.RecordReaderCreated(
                         this.Request,

@@ -166,7 +166,7 @@ namespace SytaFen.SsmsExtension.Metadata
 
                 cancellationToken.ThrowIfCancellationRequested();
                 return new ReflectionMetadataQuerySession(
-                    request, sqlConnection, serverConnection, ownedResource: null);
+                    request, sqlConnection, serverConnection);
             }
             catch
             {

@@ -43,7 +43,7 @@ namespace SytaFen.SsmsExtension.Metadata
                 !activeContext.Connection.IsMetadataAvailable)
             {
                 DiagnosticsRuntime.ColumnMetadata.RecordContext(
-                    contextStamp, objectId, accepted: false, usedCapturedContext: null);
+                    contextStamp, objectId, accepted: false, databaseIdentityMatched: null);
                 var unavailable = MetadataObjectDetails.Unavailable(
                     objectId, MetadataFailureKind.ConnectionUnavailable, "columns");
                 DiagnosticsRuntime.ColumnMetadata.RecordConsumerResult(
@@ -54,7 +54,7 @@ namespace SytaFen.SsmsExtension.Metadata
             var request = new MetadataConnectionRequest(
                 contextStamp, activeContext.Connection);
             DiagnosticsRuntime.ColumnMetadata.RecordContext(
-                contextStamp, objectId, accepted: true, usedCapturedContext: true);
+                contextStamp, objectId, accepted: true, databaseIdentityMatched: true);
             MetadataObjectDetails details;
             try
             {

@@ -84,7 +84,7 @@ namespace SytaFen.SsmsExtension.Metadata
                 }
 
                 DiagnosticsRuntime.ColumnMetadata
-                    .RecordSessionOpen(request, success: true);
+                    .RecordSessionOpen(request, opened: true);
                 return session;
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -95,7 +95,7 @@ namespace SytaFen.SsmsExtension.Metadata
             catch (Exception exception)
             {
                 DiagnosticsRuntime.ColumnMetadata
-                    .RecordSessionOpen(request, success: false);
+                    .RecordSessionOpen(request, opened: false);
                 DisposeContained(session);
                 try
                 {

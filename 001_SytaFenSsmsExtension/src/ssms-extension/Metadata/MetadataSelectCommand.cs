@@ -119,7 +119,7 @@ namespace SytaFen.SsmsExtension.Metadata
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             {
                 CompletionCommitSideEffectScope.Record(
-                    SytaFen.Core.Completion.CompletionSideEffect.ConnectionOrExternalIo);
+                    SytaFen.Core.Completion.CompletionSideEffect.DatabaseModification);
             }
         }
 
