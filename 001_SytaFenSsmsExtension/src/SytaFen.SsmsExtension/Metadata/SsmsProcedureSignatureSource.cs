@@ -91,6 +91,11 @@ namespace SytaFen.SsmsExtension.Metadata
             foreach (MetadataProcedureSignature item in signatures.Where(value => procedures.Contains(value.ObjectId)))
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                if (store.TryGet(snapshot, item.ObjectId, out _))
+                {
+                    continue; // Already warm for this snapshot; the definition parse is not repeated.
+                }
+
                 ProcedureSignature signature = extractor.Extract(snapshot, item.ObjectId, item.Details, item.Definition);
                 store.Publish(signature);
                 extracted++;
