@@ -254,7 +254,7 @@ namespace SytaFen.Core.Refactoring
             int rangeStart = ordered[0].Start;
             int rangeEnd = ordered[ordered.Length - 1].End;
             var replacement = new StringBuilder(documentText.Substring(rangeStart, rangeEnd - rangeStart));
-            foreach (WildcardEdit edit in ordered.Reverse())
+            foreach (WildcardEdit edit in Enumerable.Reverse(ordered))
             {
                 replacement.Remove(edit.Start - rangeStart, edit.Length);
                 replacement.Insert(edit.Start - rangeStart, edit.Replacement);
