@@ -87,7 +87,7 @@ namespace SytaFen.SsmsExtension
                     DiagnosticsRuntime.CompletionPipeline,
                     UndoHistoryRegistry,
                     () => CompletionOptionsStore.Current,
-                    observeTextChanges: true,
+                    subscribe: true,
                     () => PostEditCompletionCoordinator.CaptureContextGuard(
                         textView,
                         SsmsConnectionContextBridge.TryCaptureActiveContext,

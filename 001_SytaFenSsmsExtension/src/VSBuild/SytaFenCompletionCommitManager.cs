@@ -182,7 +182,7 @@ namespace SytaFen.SsmsExtension
                     hostState.CoreState.Invalidate();
                     RecordSessionClosed(hostState, "invalid-caret");
                     SytaFenCompletionSessionRegistry.Remove(session, "invalid-caret");
-                    return CompletionContinuation.CancelCompletion;
+                    return CompletionContinuation.Dismiss;
                 }
 
                 if (!hostState.TryCreateBoundedInput(currentSnapshot, caret.Value.Position, out CompletionSessionInput input))
@@ -190,7 +190,7 @@ namespace SytaFen.SsmsExtension
                     hostState.CoreState.Invalidate();
                     RecordSessionClosed(hostState, "invalid-span");
                     SytaFenCompletionSessionRegistry.Remove(session, "invalid-span");
-                    return CompletionContinuation.CancelCompletion;
+                    return CompletionContinuation.Dismiss;
                 }
 
                 if (typedChar == ' ' &&
@@ -200,11 +200,11 @@ namespace SytaFen.SsmsExtension
                     hostState.CountMatchingItems(input.TokenText) == 1 &&
                     hostState.CoreState.TryContinue(input))
                 {
-                    return CompletionContinuation.CommitIfUnique;
+                    return CompletionContinuation.Commit;
                 }
 
                 CompletionCommitAction typedAction = hostState.CoreState.GetTypedCharacterAction(input, typedChar);
-                if (typedAction == CompletionCommitAction.Continue &&
+                if (typedAction == CompletionCommitAction.None &&
                     CompletionTokenLocator.IsTokenCharacter(typedChar) &&
                     hostState.HasTrackedItemFilters &&
                     !hostState.HasMatchingItem(input.TokenText + typedChar))
@@ -212,19 +212,19 @@ namespace SytaFen.SsmsExtension
                     hostState.CoreState.Invalidate();
                     RecordSessionClosed(hostState, "unmatched-prefix");
                     SytaFenCompletionSessionRegistry.Remove(session, "unmatched-prefix");
-                    return CompletionContinuation.CancelCompletion;
+                    return CompletionContinuation.Dismiss;
                 }
 
-                if (typedAction == CompletionCommitAction.CommitIfUnique)
+                if (typedAction == CompletionCommitAction.Commit)
                 {
-                    return CompletionContinuation.CommitIfUnique;
+                    return CompletionContinuation.Commit;
                 }
 
-                if (typedAction == CompletionCommitAction.Reject)
+                if (typedAction == CompletionCommitAction.Dismiss)
                 {
                     RecordSessionClosed(hostState, "typed-character");
                     SytaFenCompletionSessionRegistry.Remove(session, "typed-character");
-                    return CompletionContinuation.CancelCompletion;
+                    return CompletionContinuation.Dismiss;
                 }
 
                 return CompletionContinuation.Continue;
@@ -237,7 +237,7 @@ namespace SytaFen.SsmsExtension
                     failedState.CoreState.Invalidate();
                     RecordSessionClosed(failedState, "typed-character-failed");
                     SytaFenCompletionSessionRegistry.Remove(session, "typed-character-failed");
-                    return CompletionContinuation.CancelCompletion;
+                    return CompletionContinuation.Dismiss;
                 }
                 return CompletionContinuation.Continue;
             }
@@ -393,7 +393,7 @@ namespace SytaFen.SsmsExtension
                     return CommitResult.Handled;
                 }
 
-                CreateTemplateEditResult createTemplateEditResult = CreateTemplateEditResult.InvalidDocument;
+                CreateTemplateEditResult createTemplateEditResult = CreateTemplateEditResult.ContextUnavailable;
                 CompletionEditPlan plan;
                 bool planCreated = isCreateTemplateCommit
                     ? TryCreateTemplateCommitPlan(buffer, snapshot, input, applicableSpan, createTemplateDefinition, out plan, out createTemplateEditResult)
@@ -408,7 +408,7 @@ namespace SytaFen.SsmsExtension
                         out plan);
                 if (!planCreated)
                 {
-                    if (isCreateTemplateCommit && createTemplateEditResult == CreateTemplateEditResult.UnknownBoundary)
+                    if (isCreateTemplateCommit && createTemplateEditResult == CreateTemplateEditResult.UnsafeBatchBoundary)
                     {
                         showCreateAssistantMessage(UiText.Get("Create.BoundaryFailed"));
                     }
@@ -432,9 +432,9 @@ namespace SytaFen.SsmsExtension
 
                 SsmsCompletionEditTarget target = new SsmsCompletionEditTarget(buffer, session, () => MapCaretToBuffer(buffer));
                 SsmsCompletionUndoHistory undoHistory = new SsmsCompletionUndoHistory(undoHistoryRegistry.RegisterHistory(buffer));
-                if (!TryApplySelectionEdit(plan, target, undoHistory, out CompletionEditPlanRejection rejection, token))
+                if (!TryApplySelectionEdit(plan, target, undoHistory, out CompletionEditPlanRejection editRejection, token))
                 {
-                    string editFailureReason = "edit-apply-" + rejection.ToString().ToLowerInvariant();
+                    string editFailureReason = "edit-apply-" + editRejection.ToString().ToLowerInvariant();
                     procedureCommitTrace.RecordEditApplied(false, editFailureReason);
                     return RejectCommit(session, hostState, editFailureReason);
                 }
@@ -477,11 +477,11 @@ namespace SytaFen.SsmsExtension
                 {
                     return alterHandoffStarted
                         ? CommitResult.Handled
-                        : new CommitResult(true, CommitBehavior.CommitSelectedItem);
+                        : new CommitResult(true, CommitBehavior.Retrigger);
                 }
 
                 return typedChar == ' '
-                    ? new CommitResult(true, CommitBehavior.CommitSelectedItem)
+                    ? new CommitResult(true, CommitBehavior.Retrigger)
                     : CommitResult.Handled;
             }
             catch (Exception ex)
@@ -508,7 +508,7 @@ namespace SytaFen.SsmsExtension
             out CreateTemplateEditResult editResult)
         {
             plan = null;
-            editResult = CreateTemplateEditResult.InvalidDocument;
+            editResult = CreateTemplateEditResult.ContextUnavailable;
             if (buffer == null || snapshot == null || input == null || definition == null)
             {
                 return false;

@@ -102,14 +102,14 @@ namespace SytaFen.SsmsExtension
             if (undoHistoryRegistry is not null && ManualKeywordCasingService.IsSafeTerminator(insertedCharacter))
             {
                 var insertionStart = insertionEnd - insertedText.Length;
-                keywordCasingService.TryCreateEdit(after.GetText(), insertionStart, options.KeywordCaseStyle, ref casingEdit);
+                keywordCasingService.TryCreateEdit(after.GetText(), insertionStart, options.KeywordCaseStyle, out casingEdit);
             }
             if (!shouldTrigger && casingEdit is null)
             {
                 return false;
             }
 
-            postEdit.Queue(lifecycleId, () => ApplyCasingAndOpenOnUiThread(before, after, insertionEnd, insertedCharacter, casingEdit, shouldTrigger, executeTargetOpening), trackSubsequentEdits: shouldTrigger, validateContext: () => IsExplicitContext(textView.TextBuffer.CurrentSnapshot, insertionEnd, options.MinimumPrefixLength));
+            postEdit.Queue(lifecycleId, () => ApplyCasingAndOpenOnUiThread(before, after, insertionEnd, insertedCharacter, casingEdit, shouldTrigger, executeTargetOpening), positiveContext: shouldTrigger, isFeatureCurrent: () => IsExplicitContext(textView.TextBuffer.CurrentSnapshot, insertionEnd, options.MinimumPrefixLength));
             return true;
         }
 

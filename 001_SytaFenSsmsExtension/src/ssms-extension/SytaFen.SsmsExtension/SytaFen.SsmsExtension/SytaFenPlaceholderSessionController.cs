@@ -59,7 +59,7 @@ namespace SytaFen.SsmsExtension
             PlaceholderNavigation navigation;
             if (key == Key.Escape)
             {
-                navigation = PlaceholderNavigation.Cancel;
+                navigation = PlaceholderNavigation.Escape;
             }
             else if (key == Key.Tab)
             {
@@ -69,8 +69,8 @@ namespace SytaFen.SsmsExtension
                 }
 
                 navigation = (modifiers & ModifierKeys.Shift) == 0
-                    ? PlaceholderNavigation.Forward
-                    : PlaceholderNavigation.Backward;
+                    ? PlaceholderNavigation.Next
+                    : PlaceholderNavigation.Previous;
             }
             else
             {

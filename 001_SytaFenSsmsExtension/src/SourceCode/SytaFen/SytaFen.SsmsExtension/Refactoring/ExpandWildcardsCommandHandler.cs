@@ -52,7 +52,7 @@ internal sealed class ExpandWildcardsCommandHandler
             expectedContext,
             formattingOptions,
             cancellationToken,
-            targetDefaultSchemaName: "dbo").ConfigureAwait(false);
+            defaultSchema: "dbo").ConfigureAwait(false);
         WildcardTrace.Record(expansion);
         return expansion.HasEdit
             ? ExpandWildcardsCommandPlan.Ready(expansion)
@@ -90,7 +90,7 @@ internal sealed class ExpandWildcardsCommandHandler
     {
         return status switch
         {
-            WildcardExpansionStatus.NoWildcard => ExpandWildcardsCommandOutcome.NoWildcards,
+            WildcardExpansionStatus.NoWildcards => ExpandWildcardsCommandOutcome.NoWildcards,
             WildcardExpansionStatus.SyntaxError => ExpandWildcardsCommandOutcome.SyntaxError,
             WildcardExpansionStatus.MetadataUnavailable => ExpandWildcardsCommandOutcome.MetadataUnavailable,
             WildcardExpansionStatus.UnsupportedSource => ExpandWildcardsCommandOutcome.UnsupportedSource,

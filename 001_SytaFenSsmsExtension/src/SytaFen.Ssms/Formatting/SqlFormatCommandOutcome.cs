@@ -1,0 +1,13 @@
+namespace SytaFen.SsmsExtension.Formatting
+{
+    internal enum SqlFormatCommandOutcome
+    {
+        Changed,
+        Unchanged,
+        Unavailable,
+        ReadOnly,
+        NoSelection,
+        SyntaxError,
+        ApplyFailed
+    }
+}
