@@ -1,5 +1,6 @@
 using Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data;
 using System;
+using SytaFen.Core.Completion;
 
 namespace SytaFen.SsmsExtension
 {

@@ -1,4 +1,4 @@
-namespace SytaFen.SsmsExtension
+namespace SytaFen.Core.Completion
 {
     internal enum CompletionCommitIntent
     {

@@ -102,7 +102,7 @@ namespace SytaFen.SsmsExtension
             if (undoHistoryRegistry is not null && ManualKeywordCasingService.IsSafeTerminator(insertedCharacter))
             {
                 var insertionStart = insertionEnd - insertedText.Length;
-                keywordCasingService.TryCreateEdit(after.GetText(), insertionStart, options.KeywordCaseStyle, out casingEdit);
+                keywordCasingService.TryCreateEdit(after.GetText(), insertionStart, options.KeywordCaseStyle, ref casingEdit);
             }
             if (!shouldTrigger && casingEdit is null)
             {

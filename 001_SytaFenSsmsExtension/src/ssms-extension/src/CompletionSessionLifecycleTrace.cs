@@ -2,6 +2,7 @@ namespace SytaFen.SsmsExtension;
 
 using System;
 using System.Globalization;
+using SytaFen.Core.Completion;
 
 internal sealed class CompletionSessionLifecycleTrace
 {

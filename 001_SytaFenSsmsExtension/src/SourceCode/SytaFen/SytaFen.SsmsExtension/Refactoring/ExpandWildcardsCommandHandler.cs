@@ -90,7 +90,7 @@ internal sealed class ExpandWildcardsCommandHandler
     {
         return status switch
         {
-            WildcardExpansionStatus.NoWildcards => ExpandWildcardsCommandOutcome.NoWildcards,
+            WildcardExpansionStatus.NoWildcard => ExpandWildcardsCommandOutcome.NoWildcards,
             WildcardExpansionStatus.SyntaxError => ExpandWildcardsCommandOutcome.SyntaxError,
             WildcardExpansionStatus.MetadataUnavailable => ExpandWildcardsCommandOutcome.MetadataUnavailable,
             WildcardExpansionStatus.UnsupportedSource => ExpandWildcardsCommandOutcome.UnsupportedSource,

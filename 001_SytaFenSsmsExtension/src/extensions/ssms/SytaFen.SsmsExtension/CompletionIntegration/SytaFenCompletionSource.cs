@@ -814,7 +814,7 @@ namespace SytaFen.SsmsExtension
             foreach (CompletionItem item in columnItems)
             {
                 itemIdentities.Add(new CompletionItemCommitIdentity(
-                    item, "column", CompletionCommitIntent.Column));
+                    item, "column", SytaFen.Core.Completion.CompletionCommitIntent.Column));
             }
 
             int itemOrder = 0;
@@ -827,7 +827,7 @@ namespace SytaFen.SsmsExtension
                     suggestion.FilterText, tokenSpan);
                 createItems.Add(item);
                 itemIdentities.Add(new CompletionItemCommitIdentity(
-                    item, "join-condition", CompletionCommitIntent.JoinCondition));
+                    item, "join-condition", SytaFen.Core.Completion.CompletionCommitIntent.JoinCondition));
                 describedItems.Add(new KeyValuePair<CompletionItem, string>(item, suggestion.Description));
             }
             foreach (SytaFen.Core.Language.SqlLanguageSuggestion suggestion in languageSuggestions)
@@ -839,7 +839,7 @@ namespace SytaFen.SsmsExtension
                 describedItems.Add(new KeyValuePair<CompletionItem, string>(item, suggestion.Description));
                 itemIdentities.Add(new CompletionItemCommitIdentity(
                     item, "language-" + suggestion.Kind,
-                    CompletionCommitIntent.Standard));
+                    SytaFen.Core.Completion.CompletionCommitIntent.Standard));
             }
             foreach (SytaFen.Core.Completion.LocalVariableSuggestion suggestion in localVariableSuggestions)
             {
@@ -850,7 +850,7 @@ namespace SytaFen.SsmsExtension
                     suggestion.Name, tokenSpan);
                 createItems.Add(item);
                 itemIdentities.Add(new CompletionItemCommitIdentity(
-                    item, "local-variable", CompletionCommitIntent.LocalVariable));
+                    item, "local-variable", SytaFen.Core.Completion.CompletionCommitIntent.LocalVariable));
                 describedItems.Add(new KeyValuePair<CompletionItem, string>(
                     item, SytaFen.Core.Localization.UiText.Get("Completion.LocalVariable")
                         + suggestion.TypeDisplay));
@@ -864,7 +864,7 @@ namespace SytaFen.SsmsExtension
                     suggestion.FilterText, tokenSpan);
                 createItems.Add(item);
                 itemIdentities.Add(new CompletionItemCommitIdentity(
-                    item, "sql-type", CompletionCommitIntent.SqlType));
+                    item, "sql-type", SytaFen.Core.Completion.CompletionCommitIntent.SqlType));
                 describedItems.Add(new KeyValuePair<CompletionItem, string>(item, suggestion.Description));
             }
             foreach (SytaFen.Core.Completion.SmartJoinSuggestion suggestion in smartJoinSuggestions)
@@ -876,7 +876,7 @@ namespace SytaFen.SsmsExtension
                     order.ToString("D6") + ":" + suggestion.DisplayText, suggestion.FilterText, tokenSpan);
                 createItems.Add(item);
                 itemIdentities.Add(new CompletionItemCommitIdentity(
-                    item, "smart-join", CompletionCommitIntent.SmartJoin));
+                    item, "smart-join", SytaFen.Core.Completion.CompletionCommitIntent.SmartJoin));
                 describedItems.Add(new KeyValuePair<CompletionItem, string>(
                     item, suggestion.Description));
                 smartJoinItems.Add(new KeyValuePair<CompletionItem, SytaFen.Core.Completion.SmartJoinSuggestion>(
@@ -892,7 +892,7 @@ namespace SytaFen.SsmsExtension
                 createItems.Add(item);
                 itemIdentities.Add(new CompletionItemCommitIdentity(
                     item, "smart-template",
-                    CompletionCommitIntent.SmartTemplate));
+                    SytaFen.Core.Completion.CompletionCommitIntent.SmartTemplate));
                 describedItems.Add(new KeyValuePair<CompletionItem, string>(item, suggestion.Description));
                 smartTemplateItems.Add(
                     new KeyValuePair<CompletionItem, SytaFen.Core.Completion.SmartTemplateSuggestion>(
@@ -918,8 +918,8 @@ namespace SytaFen.SsmsExtension
                         ? suggestion.Kind.ToString().ToLowerInvariant()
                         : "stored-procedure",
                     prepared.ProcedurePreparation == null
-                        ? CompletionCommitIntent.ObjectName
-                        : CompletionCommitIntent.ProcedureExecution));
+                        ? SytaFen.Core.Completion.CompletionCommitIntent.QualifiedObject
+                        : SytaFen.Core.Completion.CompletionCommitIntent.StoredProcedure));
                 if (prepared.ProcedurePreparation != null)
                 {
                     procedureItems.Add(new KeyValuePair<CompletionItem, ProcedureCommitPreparation>(
@@ -952,10 +952,10 @@ namespace SytaFen.SsmsExtension
                     item, isJoinKeyword ? "join-keyword"
                         : suggestion.IsBuiltInFunction ? "built-in-function" : "keyword",
                     isJoinKeyword
-                        ? CompletionCommitIntent.JoinKeywordOn
+                        ? SytaFen.Core.Completion.CompletionCommitIntent.JoinKeyword
                         : suggestion.IsBuiltInFunction
-                        ? CompletionCommitIntent.BuiltInFunction
-                        : CompletionCommitIntent.Keyword));
+                        ? SytaFen.Core.Completion.CompletionCommitIntent.BuiltInFunction
+                        : SytaFen.Core.Completion.CompletionCommitIntent.Keyword));
             }
 
             // Keep SELECT * / JOIN NOLOCK ordering, but publish physical columns and any runtime
@@ -1023,7 +1023,7 @@ namespace SytaFen.SsmsExtension
                 items.Add(item);
                 itemIdentities.Add(new CompletionItemCommitIdentity(
                     item, "create-template",
-                    CompletionCommitIntent.CreateTemplate));
+                    SytaFen.Core.Completion.CompletionCommitIntent.CreateTemplate));
                 createItems.Add(new KeyValuePair<CompletionItem, SytaFen.Core.Creation.CreateTemplateDefinition>(
                     item, match.Definition));
             }
@@ -1037,7 +1037,7 @@ namespace SytaFen.SsmsExtension
                 items.Add(item);
                 itemIdentities.Add(new CompletionItemCommitIdentity(
                     item, "create-category",
-                    CompletionCommitIntent.CreateCategory));
+                    SytaFen.Core.Completion.CompletionCommitIntent.CreateCategory));
             }
 
             ImmutableArray<CompletionItem> orderedItems = items.ToImmutableArray();
@@ -1093,8 +1093,8 @@ namespace SytaFen.SsmsExtension
                     suggestion.Target == null ? "alter-category"
                         : suggestion.Target.Kind.ToString().ToLowerInvariant(),
                     suggestion.Target == null
-                        ? CompletionCommitIntent.AlterCategory
-                        : CompletionCommitIntent.AlterObjectTarget));
+                        ? SytaFen.Core.Completion.CompletionCommitIntent.AlterCategory
+                        : SytaFen.Core.Completion.CompletionCommitIntent.AlterBehavior));
                 describedItems.Add(new KeyValuePair<CompletionItem, string>(
                     item, suggestion.Description));
                 alterItems.Add(new KeyValuePair<CompletionItem, SytaFen.Core.Alteration.AlterAssistantSuggestion>(
