@@ -10,7 +10,8 @@ namespace SytaFen.Core.Completion
         TryCatch,
         Transaction,
         SelectStarFrom,
-        UserDefined
+        UserDefined,
+        AlterStepMenu
     }
 
     public enum CompletionSideEffect
