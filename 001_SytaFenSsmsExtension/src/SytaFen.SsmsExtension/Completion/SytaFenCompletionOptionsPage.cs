@@ -51,7 +51,7 @@ namespace SytaFen.SsmsExtension
             minimumPrefixLength = 2;
             triggerDelayMilliseconds = (int)CompletionOptions.DefaultTriggerDelay.TotalMilliseconds;
             commitOnEnter = true;
-            formattingScope = SqlFormattingScope.Default;
+            formattingScope = SqlFormattingScope.Document;
             formattingIndentSize = 4;
             enableCtrlClickObjectDefinition = true;
             enableSmartJoin = true;

@@ -4,7 +4,7 @@ using SytaFen.Core.Navigation;
 namespace SytaFen.Core.Completion
 {
     public enum KeywordCaseStyle { Uppercase, Lowercase, Preserve }
-    public enum CompletionMatchingMode { Smart, PrefixOnly, LegacyPrefix = PrefixOnly }
+    public enum CompletionMatchingMode { Smart, PrefixOnly }
     public enum CompletionMatchKind { Exact, Prefix, Segment, Contains, None }
     public enum CompletionCommitAction { None, Commit, Dismiss }
     public enum DatabaseObjectSuggestionKind { Schema, Table, View, StoredProcedure, TableValuedFunction, BuiltInFunction }

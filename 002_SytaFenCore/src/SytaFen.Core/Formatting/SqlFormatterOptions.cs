@@ -1,6 +1,6 @@
 namespace SytaFen.Core.Formatting
 {
-    public enum SqlFormattingScope { Selection, CurrentStatement, Document, Default = Document }
+    public enum SqlFormattingScope { Selection, CurrentStatement, Document }
     public enum SqlFormattingKeywordCasing { Upper, Lower, Preserve }
     public enum SqlFormattingListLayout { Multiline, Compact }
     public enum SqlFormattingPredicateLayout { Multiline, Compact }
@@ -9,7 +9,7 @@ namespace SytaFen.Core.Formatting
     public sealed class SqlFormatterOptions
     {
         public static readonly SqlFormatterOptions Default = new SqlFormatterOptions(
-            SqlFormattingScope.Default,
+            SqlFormattingScope.Document,
             SqlFormattingKeywordCasing.Upper,
             4,
             SqlFormattingListLayout.Multiline,
