@@ -109,7 +109,7 @@ namespace SytaFen.SsmsExtension
                 return false;
             }
 
-            postEdit.Queue(lifecycleId, () => ApplyCasingAndOpenOnUiThread(before, after, insertionEnd, insertedCharacter, casingEdit, shouldTrigger, executeTargetOpening), trackSubsequentEdits: shouldTrigger, validateContext: () => IsExplicitContext(textView.TextBuffer.CurrentSnapshot, insertionEnd, options.MinimumPrefixLength));
+            postEdit.Queue(lifecycleId, () => ApplyCasingAndOpenOnUiThread(before, after, insertionEnd, insertedCharacter, casingEdit, shouldTrigger, executeTargetOpening), positiveContext: shouldTrigger, isFeatureCurrent: () => IsExplicitContext(textView.TextBuffer.CurrentSnapshot, insertionEnd, options.MinimumPrefixLength));
             return true;
         }
 
