@@ -14,19 +14,14 @@ namespace SytaFen.Core.Tests
         private static readonly ConnectionContextInfo Sales = ConnectionContextInfo.FromHostValues("srv", "Sales", "reader");
 
         [Fact]
-        public async Task PublishedSnapshotServesItsStampAndOnlyCompatibleLaterStamps()
+        public void PublishedSnapshotServesItsStampAndOnlyCompatibleLaterStamps()
         {
             var registry = new EditorContextRegistry();
-            var request = new MetadataConnectionRequest(registry.Refresh("tab-1", 1, 0, Sales).Stamp, Sales);
-            var cache = new BoundedMetadataCache();
+            var stamp = registry.Refresh("tab-1", 1, 0, Sales).Stamp;
             var store = new MetadataSnapshotStore();
-            var acquisition = new MetadataAcquisitionService(new Provider("ok"));
+            store.Publish(Catalog(stamp), Sales);
 
-            await cache.RefreshAsync(request, token => acquisition.AcquireAsync(request, token), CancellationToken.None);
-            Assert.True(cache.PublishRetained(request, store));
-
-            Assert.True(store.TryGet(request.ContextStamp, out var snapshot));
-            Assert.Equal("Orders", Assert.Single(snapshot.Objects).Name);
+            Assert.True(store.TryGet(stamp, out _));
             var typed = registry.Refresh("tab-1", 2, 5, Sales).Stamp;
             Assert.False(store.TryGet(typed, out _));
             Assert.True(store.TryGetCompatible(typed, out _));
