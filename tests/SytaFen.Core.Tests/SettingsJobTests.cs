@@ -15,8 +15,8 @@ namespace SytaFen.Core.Tests
         }
 
         [Theory]
-        [InlineData(1, true, CompletionMatchingMode.LegacyPrefix, true)]
-        [InlineData(2, false, CompletionMatchingMode.LegacyPrefix, true)]
+        [InlineData(1, true, CompletionMatchingMode.PrefixOnly, true)]
+        [InlineData(2, false, CompletionMatchingMode.PrefixOnly, true)]
         [InlineData(3, false, CompletionMatchingMode.Smart, true)]
         [InlineData(4, false, CompletionMatchingMode.Smart, false)]
         public void OlderPayloadsMigrateAndSavedSettingsRoundTrip(int version, bool smartJoin, CompletionMatchingMode matching, bool autoSave)
