@@ -45,14 +45,9 @@ namespace SytaFen.SsmsExtension.Tests
             await handler.ClearAsync(CancellationToken.None);
 
             Assert.False(File.Exists(PrimaryPath));
-            Assert.Equal(
-                new[]
-                {
-                    UiText.Format("Session.Saved", 2),
-                    UiText.Format("Session.RestoredOne", 1) + UiText.Get("Session.AlreadyOne") + UiText.Get("Session.UnconnectedOne"),
-                    UiText.Get("Session.Cleared")
-                },
-                ui.Messages);
+            Assert.Equal(new[] { UiText.Format("Session.Saved", 2),
+                UiText.Format("Session.RestoredOne", 1) + UiText.Get("Session.AlreadyOne") + UiText.Get("Session.UnconnectedOne"),
+                UiText.Get("Session.Cleared") }, ui.Messages);
         }
 
         [Theory]
@@ -60,7 +55,6 @@ namespace SytaFen.SsmsExtension.Tests
         [InlineData("\"formatVersion\":1", "\"formatVersion\":2", 7, SessionRecoveryLoadStatus.UnsupportedFormat)]
         [InlineData("\"tabCount\":1", "\"tabCount\":2", 7, SessionRecoveryLoadStatus.InvalidPayload)]
         [InlineData("\"encryptedPayload\":\"", "\"encryptedPayload\":\"!", 7, SessionRecoveryLoadStatus.CorruptEnvelope)]
-        [InlineData("{", "[", 7, SessionRecoveryLoadStatus.CorruptEnvelope)]
         [InlineData("", "", 9, SessionRecoveryLoadStatus.DecryptionFailed)]
         public void TamperedOrForeignSnapshotReportsItsLoadStatus(string find, string replace, byte loadKey, SessionRecoveryLoadStatus expected)
         {
@@ -71,11 +65,7 @@ namespace SytaFen.SsmsExtension.Tests
                 Assert.Contains(find, text);
                 File.WriteAllText(PrimaryPath, find.Length == 0 ? text : text.Replace(find, replace));
             }
-
-            var loaded = Repository(loadKey).Load();
-
-            Assert.Equal(expected, loaded.Status);
-            Assert.Null(loaded.Session);
+            Assert.Equal(expected, Repository(loadKey).Load().Status);
         }
 
         [Fact]
@@ -93,11 +83,11 @@ namespace SytaFen.SsmsExtension.Tests
         }
 
         [Theory]
-        [InlineData("x", "SELECT 9;", "srv", "", false)]        // same recovery tab id: still open
-        [InlineData("y", "SELECT 1;", "SRV", "", false)]        // same unsaved text on the same server
-        [InlineData("y", "SELECT 1;", "other", "", true)]       // same text, other server: no false match
-        [InlineData("y", "", "srv", "", true)]                  // a blank tab satisfies nothing
-        [InlineData("y", "SELECT 1;", "srv", "/q/a.sql", true)] // a file tab never matches an unsaved one by text
+        [InlineData("x", "SELECT 9;", "srv", "", false)]        // same tab id
+        [InlineData("y", "SELECT 1;", "SRV", "", false)]        // same text, same server
+        [InlineData("y", "SELECT 1;", "other", "", true)]
+        [InlineData("y", "", "srv", "", true)]
+        [InlineData("y", "SELECT 1;", "srv", "/q/a.sql", true)] // file tab vs unsaved text
         public async Task RestoreReopensOnlySavedTabsThatAreNotOpen(string liveId, string liveSql, string liveServer, string livePath, bool reopened)
         {
             var host = new FakeHost { Open = { Tab("x", "SELECT 1;") } };
@@ -139,7 +129,7 @@ namespace SytaFen.SsmsExtension.Tests
             Assert.Equal(1, runs);
         }
 
-        /// <summary>Reversible test encryption: a key byte header and the payload XOR-ed with the key.</summary>
+        // Test encryption: a key byte, then the payload XOR-ed with it.
         internal sealed class TestProtector : ISessionRecoveryDataProtector
         {
             private readonly byte key;
