@@ -45,8 +45,8 @@ namespace SytaFen.Core.Tests
 
         private sealed class ReferenceProvider : IMetadataProvider, IMetadataObjectReferenceProvider
         {
-            public Task<MetadataSnapshot> AcquireAsync(MetadataConnectionRequest request, CancellationToken cancellationToken) => throw new System.NotSupportedException();
-            public Task<MetadataDefinitionResult> GetDefinitionAsync(MetadataConnectionRequest request, int objectId, CancellationToken cancellationToken) => throw new System.NotSupportedException();
+            public Task<MetadataSnapshot> AcquireAsync(MetadataConnectionRequest request, CancellationToken cancellationToken) => null;
+            public Task<MetadataDefinitionResult> GetDefinitionAsync(MetadataConnectionRequest request, int objectId, CancellationToken cancellationToken) => null;
 
             public Task<IReadOnlyList<MetadataObjectReference>> GetObjectReferencesAsync(MetadataConnectionRequest request, int objectId, CancellationToken cancellationToken) =>
                 Task.FromResult<IReadOnlyList<MetadataObjectReference>>(new[]

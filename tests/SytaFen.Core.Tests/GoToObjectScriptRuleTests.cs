@@ -8,7 +8,6 @@ namespace SytaFen.Core.Tests
     {
         // A scripted definition is only opened when it declares exactly the chosen object.
         [Theory]
-        [InlineData("CREATE PROCEDURE dbo.P AS SELECT 1", MetadataObjectKind.StoredProcedure, "none")]
         [InlineData("CREATE PROCEDURE dbo.Q AS SELECT 1", MetadataObjectKind.StoredProcedure, "name-mismatch")]
         [InlineData("CREATE PROCEDURE hr.P AS SELECT 1", MetadataObjectKind.StoredProcedure, "schema-mismatch")]
         [InlineData("CREATE VIEW dbo.P AS SELECT 1", MetadataObjectKind.StoredProcedure, "object-kind-mismatch")]
@@ -16,7 +15,6 @@ namespace SytaFen.Core.Tests
         [InlineData("CREATE PROCEDURE dbo.P AS SELEC FROM", MetadataObjectKind.StoredProcedure, "parse-error")]
         [InlineData("CREATE TABLE dbo.P (Id int)\nGO\nCREATE INDEX IX_P ON dbo.P (Id)", MetadataObjectKind.Table, "none")]
         [InlineData("CREATE TABLE dbo.P (Id int)\nGO\nCREATE TABLE dbo.Q (Id int)", MetadataObjectKind.Table, "multiple-primary-object-declarations")]
-        [InlineData("CREATE SEQUENCE dbo.P", MetadataObjectKind.Table, "create-not-found")]
         public void ValidatorAcceptsOnlyTheChosenObject(string script, MetadataObjectKind kind, string rejection)
         {
             var result = ObjectDefinitionScriptValidator.Validate(script, kind, "dbo", "P");

@@ -29,11 +29,11 @@ namespace SytaFen.SsmsExtension.Tests
             var match = Assert.Single(search.Matches);
             Assert.Equal("dbo.GetCustomers", match.DisplayName);
 
-            var (outcome, opener, notifier) = await NavigateAsync(match.CreateNavigationTarget(), 20, CreateScript);
+            var (outcome, editor) = await NavigateAsync(match.CreateNavigationTarget(), 20, CreateScript);
 
             Assert.Equal(ObjectNavigationOutcome.OpenedDefinition, outcome);
-            Assert.Equal("SET ANSI_NULLS ON\nGO\nALTER PROCEDURE [dbo].[GetCustomers] AS SELECT 1\n", opener.Script.Replace("\r\n", "\n"));
-            Assert.Null(notifier.Stage);
+            Assert.Equal("SET ANSI_NULLS ON\nGO\nALTER PROCEDURE [dbo].[GetCustomers] AS SELECT 1\n", editor.Script.Replace("\r\n", "\n"));
+            Assert.Null(editor.Stage);
         }
 
         // A scripted object whose id or name differs from the chosen one is never opened.
@@ -44,26 +44,25 @@ namespace SytaFen.SsmsExtension.Tests
         {
             var target = ObjectDefinitionTarget.CreateExact(20, MetadataObjectKind.StoredProcedure, "dbo", "GetCustomers");
 
-            var (outcome, opener, notifier) = await NavigateAsync(target, smoId, script);
+            var (outcome, editor) = await NavigateAsync(target, smoId, script);
 
             Assert.Equal(ObjectNavigationOutcome.Unavailable, outcome);
-            Assert.Null(opener.Script);
-            Assert.Equal(stage, notifier.Stage);
+            Assert.Null(editor.Script);
+            Assert.Equal(stage, editor.Stage);
         }
 
-        private static async Task<(ObjectNavigationOutcome, FakeOpener, FakeNotifier)> NavigateAsync(ObjectDefinitionTarget target, int smoId, string script)
+        private static async Task<(ObjectNavigationOutcome, FakeEditor)> NavigateAsync(ObjectDefinitionTarget target, int smoId, string script)
         {
             var trace = new ObjectNavigationTrace();
             var source = new SsmsObjectDefinitionScriptSource(
                 new SsmsMetadataSessionAdapter(new FakeBroker(new SmoConnection { Procedure = new SmoProcedure { ID = smoId, Text = script } })),
                 new ReflectionSmoCreateScriptGenerator(typeof(SmoServer), typeof(SmoOptions), trace),
                 trace);
-            var opener = new FakeOpener();
-            var notifier = new FakeNotifier();
-            var coordinator = new ObjectDefinitionNavigationCoordinator(source, opener, notifier, trace);
+            var editor = new FakeEditor();
+            var coordinator = new ObjectDefinitionNavigationCoordinator(source, editor, editor, trace);
             var request = new MetadataConnectionRequest(new EditorContextStamp("tab", 1, 0, 1, 1), ConnectionContextInfo.FromHostValues("srv", "Sales", "user"));
-            var outcome = await coordinator.NavigateAsync(new CurrentGuard(), request, target, 1, CancellationToken.None);
-            return (outcome, opener, notifier);
+            var outcome = await coordinator.NavigateAsync(editor, request, target, 1, CancellationToken.None);
+            return (outcome, editor);
         }
 
         private sealed class FakeBroker : ISsmsMetadataSessionBroker
@@ -74,24 +73,15 @@ namespace SytaFen.SsmsExtension.Tests
                 Task.FromResult<ISsmsMetadataSession>(new ReflectionMetadataQuerySession(request, new object(), owner));
         }
 
-        private sealed class CurrentGuard : IObjectNavigationPublicationGuard
+        private sealed class FakeEditor : IObjectNavigationPublicationGuard, IObjectDefinitionDocumentOpener, IObjectNavigationUserNotifier
         {
+            internal string Script, Stage;
             public Task<bool> IsCurrentAsync(MetadataConnectionRequest request, int sourceDocumentVersion, CancellationToken cancellationToken) => Task.FromResult(true);
-        }
-
-        private sealed class FakeOpener : IObjectDefinitionDocumentOpener
-        {
-            internal string Script;
             public Task<ObjectDefinitionDocumentOpenResult> OpenAsync(MetadataConnectionRequest request, string script, CancellationToken cancellationToken)
             {
                 Script = script;
                 return Task.FromResult(ObjectDefinitionDocumentOpenResult.Success());
             }
-        }
-
-        private sealed class FakeNotifier : IObjectNavigationUserNotifier
-        {
-            internal string Stage;
             public Task ShowUnavailableAsync(string failureStage, CancellationToken cancellationToken)
             {
                 Stage = failureStage;
