@@ -1,6 +1,9 @@
 using SytaFen.Core.Localization;
 using Xunit;
 
+// Tests here switch the shared UI language; run the assembly's tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SytaFen.Core.Tests
 {
     public sealed class UiTextTests

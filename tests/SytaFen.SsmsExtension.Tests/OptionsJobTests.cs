@@ -15,6 +15,9 @@ using SytaFen.SsmsExtension.SessionRecovery;
 using SytaFen.SsmsExtension.Settings;
 using Xunit;
 
+// Tests here switch the shared UI language; run the assembly's tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SytaFen.SsmsExtension.Tests
 {
     public sealed class OptionsJobTests
