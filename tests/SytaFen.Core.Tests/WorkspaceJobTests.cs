@@ -56,6 +56,7 @@ namespace SytaFen.Core.Tests
             "SELECT * FROM dbo.Customers c JOIN sales.Orders o ON c.Id = o.CustomerId;")]
         [InlineData("WITH Customers AS (SELECT 1 AS Id) SELECT * FROM Customers; SELECT * FROM #Customers;", false, null)]
         [InlineData("SELECT * FROM Customers;", true, null)]
+        [InlineData("SELECT * FROM Orders;", false, "SELECT * FROM sales.Orders;")]
         public void QualifyObjectsAddsTheOnlyMatchingSchema(string text, bool ambiguous, string expected)
         {
             var edit = SqlProductivityEdits.QualifyObjects(text, Catalog(ambiguous));

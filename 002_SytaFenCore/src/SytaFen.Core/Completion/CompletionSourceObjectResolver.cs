@@ -6,7 +6,8 @@ namespace SytaFen.Core.Completion
 {
     /// <summary>
     /// Resolves a row source named in a FROM, JOIN or DML target to exactly one catalog object of
-    /// the current database. An unqualified name resolves in the default schema, as SQL Server does.
+    /// the current database. An unqualified name resolves in the default schema, as SQL Server does,
+    /// or else to the only row source of that name in another schema.
     /// </summary>
     public sealed class CompletionSourceObjectResolver
     {
@@ -37,19 +38,25 @@ namespace SytaFen.Core.Completion
             MetadataSchema[] schemas = snapshot.Schemas
                 .Where(item => string.Equals(item.Name, schema, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
-            if (schemas.Length != 1)
+            if (schemas.Length != 1 && !string.IsNullOrEmpty(schemaName))
             {
                 reason = "schema-unresolved";
                 return false;
             }
 
-            MetadataObject[] matches = snapshot.Objects
-                .Where(item => item.SchemaId == schemas[0].Id
-                    && (item.Kind == MetadataObjectKind.Table
+            MetadataObject[] rowSources = snapshot.Objects
+                .Where(item => (item.Kind == MetadataObjectKind.Table
                         || item.Kind == MetadataObjectKind.View
                         || item.Kind == MetadataObjectKind.TableValuedFunction)
                     && string.Equals(item.Name, objectName, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
+            MetadataObject[] matches = rowSources.Where(item => schemas.Length == 1 && item.SchemaId == schemas[0].Id).ToArray();
+            if (matches.Length == 0 && string.IsNullOrEmpty(schemaName))
+            {
+                // Not in the default schema: the single row source of that name in another schema.
+                matches = rowSources;
+            }
+
             if (matches.Length != 1)
             {
                 reason = "object-unresolved";
