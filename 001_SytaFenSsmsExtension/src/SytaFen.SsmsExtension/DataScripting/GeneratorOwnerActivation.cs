@@ -26,7 +26,7 @@ namespace SytaFen.SsmsExtension.DataScripting
         {
             IntPtr owner = new WindowInteropHelper(window).Handle;
             if (owner == IntPtr.Zero || GetActiveWindow() != owner) return;
-            IntPtr child = GetWindow(owner, 4); // GW_ENABLEDPOPUP
+            IntPtr child = GetWindow(owner, 6); // GW_ENABLEDPOPUP
             if (child == IntPtr.Zero || !IsWindowVisible(child) || !IsWindowEnabled(child) || IsIconic(child)) return;
             uint process;
             if (GetWindowThreadProcessId(owner, out process) != GetWindowThreadProcessId(child, out process)) return;
