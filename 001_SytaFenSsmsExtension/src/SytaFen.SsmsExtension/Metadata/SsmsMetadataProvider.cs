@@ -52,7 +52,7 @@ namespace SytaFen.SsmsExtension.Metadata
             "LEFT JOIN sys.types AS t ON t.user_type_id = p.user_type_id WHERE o.type IN ('P', 'PC') ORDER BY o.object_id, p.parameter_id";
         private const string DefinitionSql = "SELECT OBJECT_DEFINITION(@objectId) AS definition";
         private const string ReferencesSql =
-            "SELECT o.object_id, o.schema_id, SCHEMA_NAME(o.schema_id) AS schema_name, o.name, RTRIM(o.type) AS type, " +
+            "SELECT DISTINCT o.object_id, o.schema_id, SCHEMA_NAME(o.schema_id) AS schema_name, o.name, RTRIM(o.type) AS type, " +
             "o.parent_object_id, OBJECT_SCHEMA_NAME(o.parent_object_id) AS parent_schema_name, OBJECT_NAME(o.parent_object_id) AS parent_name " +
             "FROM sys.sql_expression_dependencies AS d JOIN sys.objects AS o ON o.object_id = d.referencing_id " +
             "WHERE d.referenced_id = @objectId AND d.referencing_id <> @objectId AND o.type IN " + ObjectTypes;
