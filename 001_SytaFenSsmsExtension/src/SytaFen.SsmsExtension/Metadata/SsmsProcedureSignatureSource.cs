@@ -51,7 +51,7 @@ namespace SytaFen.SsmsExtension.Metadata
             lock (gate)
             {
                 started = generation;
-                created = !batches.TryGetValue(key, out batch);
+                created = !batches.TryGetValue(key, out batch) || batch.IsFaulted || batch.IsCanceled;
                 if (created)
                 {
                     // One shared load per connection; a waiter's cancellation does not cancel it.
