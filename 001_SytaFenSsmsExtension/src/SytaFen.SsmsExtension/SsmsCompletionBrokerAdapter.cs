@@ -88,7 +88,7 @@ internal sealed class SsmsCompletionBrokerAdapter(
         }
 
         var result = TryInvoke(view, location.Snapshot, location);
-        return wasActive && result == NativeCompletionTriggerResult.NoSession
+        return wasActive && result == NativeCompletionTriggerResult.Opened
             ? NativeCompletionTriggerResult.Restarted
             : result;
     }
