@@ -674,7 +674,7 @@ namespace SytaFen.Core.Formatting
                     || upper == "ORDER" || upper == "HAVING" || upper == "OPTION"
                     || upper == "UNION" || upper == "EXCEPT" || upper == "INTERSECT")
                 {
-                    return CurrentQuery != null;
+                    return CurrentQuery != null && parenthesisDepth == CurrentQuery.Depth;
                 }
 
                 if (upper == "ON" && CurrentQuery != null)
@@ -693,7 +693,8 @@ namespace SytaFen.Core.Formatting
                     return CurrentQuery != null;
                 }
 
-                return IsJoinModifier(upper) && IsJoinAhead(index) && CurrentQuery != null;
+                return IsJoinModifier(upper) && !IsJoinModifier(previousUpper)
+                    && IsJoinAhead(index) && CurrentQuery != null;
             }
 
             private bool IsJoinAhead(int index)
@@ -828,7 +829,7 @@ namespace SytaFen.Core.Formatting
                 }
 
                 if (upper == "BY" && string.Equals(previousUpper, "ORDER", StringComparison.Ordinal)
-                    && CurrentQuery != null)
+                    && CurrentQuery != null && parenthesisDepth == CurrentQuery.Depth)
                 {
                     CurrentQuery.Region = QueryRegion.OrderBy;
                     pendingBreak = CurrentQuery.BaseIndent + 1;
@@ -1129,10 +1130,7 @@ namespace SytaFen.Core.Formatting
 
             private static bool IsBlockEnd(string nextUpper)
             {
-                return nextUpper == null
-                    || nextUpper == "TRY" || nextUpper == "CATCH"
-                    || nextUpper == ";" || nextUpper == "ELSE" || nextUpper == "GO"
-                    || nextUpper == "END";
+                return !string.Equals(nextUpper, "CONVERSATION", StringComparison.Ordinal);
             }
 
             private static readonly HashSet<string> Operators = new HashSet<string>(
