@@ -176,6 +176,17 @@ namespace SytaFen.Core.Tests
             Assert.Contains("OrderDate", language.Suggestions.Select(item => item.InsertText));
         }
 
+        [Fact]
+        public async Task AliasColumnsOfEverySourceInACommaSeparatedFromWhenTheQueryDoesNotParse()
+        {
+            const string query = "SELECT o. FROM dbo.Customers c, dbo.Orders o";
+            var analysis = new SqlDocumentAnalysisService(new ScriptDomSqlParser(), SystemAsyncDelay.Instance, TimeSpan.Zero);
+            await analysis.UpdateDocumentAsync(query, 1, CancellationToken.None);
+            var columns = await new AliasColumnCompletionService().GetSuggestionsAsync(
+                query, 9, 1, analysis.CurrentSnapshot, Snapshot(), Stamp, _ => true, CancellationToken.None);
+            Assert.Equal(new[] { "OrderId", "CustomerId", "OrderDate" }, columns.Suggestions.Select(item => item.InsertText));
+        }
+
         private static MetadataSnapshot Snapshot() => new MetadataSnapshot(Stamp, MetadataLoadState.Available,
             new[] { new MetadataSchema(1, "dbo") },
             new[]

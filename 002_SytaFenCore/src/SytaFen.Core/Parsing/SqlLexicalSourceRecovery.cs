@@ -48,9 +48,21 @@ namespace SytaFen.Core.Parsing
             var commonTableExpressions = FindCommonTableExpressionNames(scopeTokens);
             var bindings = new List<SqlAliasBinding>();
             var sources = new List<SqlTableSourceBinding>();
+            var inFromClause = false;
             for (var index = 0; index < scopeTokens.Length; index++)
             {
-                if (!IsKeyword(scopeTokens[index], "FROM") && !IsKeyword(scopeTokens[index], "JOIN"))
+                if (IsKeyword(scopeTokens[index], "FROM"))
+                {
+                    inFromClause = true;
+                }
+                else if (new[] { "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT", "OPTION", "SELECT", "FOR" }
+                             .Any(value => IsKeyword(scopeTokens[index], value)))
+                {
+                    inFromClause = false;
+                }
+
+                if (!IsKeyword(scopeTokens[index], "FROM") && !IsKeyword(scopeTokens[index], "JOIN")
+                    && !(inFromClause && scopeTokens[index].Text == ","))
                 {
                     continue;
                 }
