@@ -36,6 +36,17 @@ namespace SytaFen.SsmsExtension.Tests
         }
 
         [Theory]
+        [InlineData("SELECT c.Name, c.* FROM dbo.Customers c", "SELECT c.Name, c.Id FROM dbo.Customers c")]
+        [InlineData("SELECT c.Name AS CustomerName, c.* FROM dbo.Customers c", "SELECT c.Name AS CustomerName, c.Id,\r\n                               c.Name FROM dbo.Customers c")]
+        public async Task WildcardLeavesOutOnlyColumnsSelectedUnderTheirOwnName(string text, string expected)
+        {
+            var editor = new StringSqlEditor(text);
+
+            await Run(editor, new FakeDetailsSource(true));
+            Assert.Equal(expected, editor.Text);
+        }
+
+        [Theory]
         [InlineData("SELECT * FROM dbo.Missing", true, "UnsupportedSource")]
         [InlineData("SELECT 1 FROM dbo.Orders", true, "NoWildcards")]
         [InlineData("SELECT * FROM dbo.Customers", false, "ColumnsUnavailable")]

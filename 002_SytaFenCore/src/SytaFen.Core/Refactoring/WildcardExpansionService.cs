@@ -108,7 +108,7 @@ namespace SytaFen.Core.Refactoring
                 ColumnReferenceExpression column = select.Expression as ColumnReferenceExpression;
                 if (column == null || column.ColumnType != ColumnType.Regular || column.MultiPartIdentifier == null) continue;
                 string[] parts = column.MultiPartIdentifier.Identifiers.Select(identifier => identifier.Value).ToArray();
-                if (parts.Length == 0 || parts.Length > 3) continue;
+                if (parts.Length == 0 || parts.Length > 3 || select.ColumnName != null && !string.Equals(select.ColumnName.Value, parts[parts.Length - 1], StringComparison.OrdinalIgnoreCase)) continue;
                 statistics.ExplicitSimpleColumnCount++;
                 var matches = new List<Tuple<SourceReference, int>>();
                 bool ambiguous = false;
