@@ -176,6 +176,14 @@ namespace SytaFen.Core.Tests
             Assert.Contains("OrderDate", language.Suggestions.Select(item => item.InsertText));
         }
 
+        [Theory]
+        [InlineData("SELECT * FROM dbo.Orders o ORDER BY o.De", SqlStatementContext.OrderByExpression)]
+        [InlineData("SELECT * FROM (SELECT TOP 1 OrderId FROM dbo.Orders ORDER BY OrderId) x WHERE x.OrderId IN (1, ", SqlStatementContext.General)]
+        public void OrderByContextEndsWithItsGroupAndKeepsQualifiedColumns(string text, SqlStatementContext expected)
+        {
+            Assert.Equal(expected, SqlLexicalContextScanner.Scan(text, text.Length).StatementContext);
+        }
+
         [Fact]
         public async Task AliasColumnsOfEverySourceInACommaSeparatedFromWhenTheQueryDoesNotParse()
         {

@@ -476,6 +476,11 @@ public static class SqlLexicalContextScanner
             SqlScanToken token = tokens[index];
             if (token.Text == ")" && depth > 0)
             {
+                if (depth == totalDepth)
+                {
+                    orderStart = -1;
+                    expressionStart = -1;
+                }
                 depth--;
             }
 
@@ -535,6 +540,7 @@ public static class SqlLexicalContextScanner
         // Suppress only an active ASC/DESC token prefix, not completion for
         // a column identifier such as descriptor.
         if (tokens.Count - expressionStart > 1
+            && (tokens[tokens.Count - 2].Kind != SqlTokenKind.Symbol || tokens[tokens.Count - 2].Text == ")")
             && ("ASC".StartsWith(lastToken.Text, StringComparison.OrdinalIgnoreCase)
                 || "DESC".StartsWith(lastToken.Text, StringComparison.OrdinalIgnoreCase)))
         {
