@@ -141,7 +141,7 @@ namespace SytaFen.Core.Completion
                 else if (table >= 0 && tokens[i].Text == "(") { depth++; }
                 else if (table >= 0 && tokens[i].Text == ")" && depth > 0) { depth--; }
             }
-            return create >= 0 && table > create && depth > 0 && tokens.Count >= table + 3;
+            return create >= 0 && table > create && depth > 0 && tokens.Count >= table + 3 && tokens[tokens.Count - 1].Text != "(";
         }
         private static int FindStatementBoundary(IReadOnlyList<LexToken> tokens)
         {
