@@ -89,8 +89,8 @@ namespace SytaFen.SsmsExtension.Tests
             Assert.DoesNotContain(LocalizedMenus.Keys.Values, k => !UiText.Contains(k));
 
             var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(root.FullName, "001_SytaFenSsmsExtension"))) root = root.Parent;
-            var vsctIds = XDocument.Load(Path.Combine(root.FullName, "001_SytaFenSsmsExtension/src/source/SytaFen.SsmsExtension/Resources/SytaFenPackage.vsct"))
+            while (!Directory.Exists(Path.Combine(root.FullName, "src/SytaFen.SsmsExtension"))) root = root.Parent;
+            var vsctIds = XDocument.Load(Path.Combine(root.FullName, "src/SytaFen.SsmsExtension/Resources/SytaFenPackage.vsct"))
                 .Descendants().Where(e => e.Name.LocalName == "IDSymbol")
                 .Select(e => Convert.ToInt32((string)e.Attribute("value"), 16));
             var commandIds = typeof(PackageIds).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
