@@ -285,7 +285,7 @@ namespace SytaFen.SsmsExtension
             input = null;
             int tokenLength;
             if (snapshot == null || !ReferenceEquals(snapshot.TextBuffer, Buffer) ||
-                !TryValidateChanges(snapshot.Version, out tokenLength) || tokenLength < 0 || tokenLength > 256 ||
+                !TryValidateChanges(snapshot.Version, out tokenLength) || tokenLength < 0 || tokenLength > SytaFenCompletionSource.MaximumSynchronousTokenLength ||
                 caretPosition != CoreState.TokenStart + tokenLength || caretPosition > snapshot.Length ||
                 caretPosition < snapshot.Length && CompletionTokenLocator.IsTokenCharacter(snapshot[caretPosition]))
                 return false;
@@ -321,7 +321,7 @@ namespace SytaFen.SsmsExtension
                     return false;
 
                 int nextTokenLength = tokenLength + (next.Length - version.Length);
-                if (nextTokenLength < 0 || nextTokenLength > 256)
+                if (nextTokenLength < 0 || nextTokenLength > SytaFenCompletionSource.MaximumSynchronousTokenLength)
                     return false;
 
                 int oldTokenEnd = CoreState.TokenStart + tokenLength;

@@ -48,7 +48,7 @@ namespace SytaFen.SsmsExtension
 
         public SytaFenCompletionOptionsPage()
         {
-            minimumPrefixLength = 2;
+            minimumPrefixLength = CompletionOptions.DefaultMinimumPrefixLength;
             triggerDelayMilliseconds = (int)CompletionOptions.DefaultTriggerDelay.TotalMilliseconds;
             commitOnEnter = true;
             formattingScope = SqlFormattingScope.Document;
@@ -65,7 +65,7 @@ namespace SytaFen.SsmsExtension
         public int MinimumPrefixLength
         {
             get { return minimumPrefixLength; }
-            set { minimumPrefixLength = Math.Max(1, Math.Min(3, value)); }
+            set { minimumPrefixLength = Math.Max(CompletionOptions.MinimumAllowedPrefixLength, Math.Min(CompletionOptions.MaximumAllowedPrefixLength, value)); }
         }
 
         [LocalizedCategory("Settings.General")]

@@ -26,7 +26,7 @@ namespace SytaFen.SsmsExtension
     [InstalledProductRegistration("SytaFen", "Local SQL completion, formatting, refactoring, object navigation, and encrypted session recovery for SSMS 22", "1.0.94")]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideOptionPage(typeof(SytaFenCompletionOptionsPage), "SytaFen", "Completion", 0, 0, true)]
-    [Guid("57a9c004-88a7-44a0-ae85-b9ced790f2f1")]
+    [Guid(PackageIds.PackageGuidString)]
     public sealed class SytaFenPackage : AsyncPackage
     {
         protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)

@@ -154,7 +154,7 @@ namespace SytaFen.SsmsExtension
 
             try
             {
-                session = new PlaceholderSession(targetBuffer, documentVersion, snapshot.Length, ranges, 1024);
+                session = new PlaceholderSession(targetBuffer, documentVersion, snapshot.Length, ranges, PlaceholderSession.DefaultMaximumOperations);
             }
             catch (ArgumentException)
             {

@@ -22,7 +22,7 @@ namespace SytaFen.Core.Language
     {
         public static SqlSignatureInfo Signature(string text,int caret,Metadata.MetadataSnapshot metadata=null,Procedures.IProcedureSignatureSource procedures=null)
         {
-            if(text==null||text.Length>500000||caret<0||caret>text.Length||!Scanning.SqlLexicalContextScanner.Scan(text,caret).IsCompletionAllowed)return null;
+            if(text==null||text.Length>SqlQueryModel.MaximumTextLength||caret<0||caret>text.Length||!Scanning.SqlLexicalContextScanner.Scan(text,caret).IsCompletionAllowed)return null;
             var tokens=SqlLanguageTokens.Read(text.Substring(0,caret));var open=new List<Tuple<int,int>>();
             for(int i=0;i<tokens.Count;i++)
             {
@@ -81,7 +81,7 @@ namespace SytaFen.Core.Language
         }
         public static string QuickInfo(string text,int position,Metadata.MetadataSnapshot metadata=null)
         {
-            if(text==null||position<0||position>text.Length||text.Length>500000)return null;
+            if(text==null||position<0||position>text.Length||text.Length>SqlQueryModel.MaximumTextLength)return null;
             var token=SqlLanguageTokens.Read(text).FirstOrDefault(item=>item.Offset<=position&&item.Offset+item.Text.Length>position);
             if(token==null || !Scanning.SqlLexicalContextScanner.Scan(text,token.Offset).IsCompletionAllowed)return null;
             var builtin=Completion.SqlFunctionCatalog.Find(token.Text);
@@ -107,7 +107,7 @@ namespace SytaFen.Core.Language
         }
         public static IReadOnlyList<SqlCodeIssue> Inspect(string text)
         {
-            if(text==null||text.Length>500000)return Array.Empty<SqlCodeIssue>();
+            if(text==null||text.Length>SqlQueryModel.MaximumTextLength)return Array.Empty<SqlCodeIssue>();
             var model=SqlQueryModel.Create(text,text.Length,null,false);
             var issues=model.Errors.Select(error=>new SqlCodeIssue(error.Offset,1,"SYNTAX",Localization.UiText.Format("Completion.SyntaxError",error.Number),true)).Take(50).ToList();
             if(model.Errors.Count==0)

@@ -32,7 +32,7 @@ namespace SytaFen.Core.Language
 
         private static bool IsByClause(string text, int caret, string keyword)
         {
-            if (text == null || caret < 0 || caret > text.Length || text.Length > 500000) return false;
+            if (text == null || caret < 0 || caret > text.Length || text.Length > SqlQueryModel.MaximumTextLength) return false;
             var tokens = SqlLanguageTokens.Read(text.Substring(0, caret));
             for (var i = tokens.Count - 1; i >= 1; i--)
             {
@@ -50,7 +50,7 @@ namespace SytaFen.Core.Language
             CompletionOptions options,
             CancellationToken cancellation)
         {
-            if (text == null || caret < 0 || caret > text.Length || text.Length > 500000) return new SqlLanguageCompletionResult(Array.Empty<SqlLanguageSuggestion>());
+            if (text == null || caret < 0 || caret > text.Length || text.Length > SqlQueryModel.MaximumTextLength) return new SqlLanguageCompletionResult(Array.Empty<SqlLanguageSuggestion>());
             var scan = SqlLexicalContextScanner.Scan(text, caret);
             if (!scan.IsCompletionAllowed) return new SqlLanguageCompletionResult(Array.Empty<SqlLanguageSuggestion>());
             var dml = SqlDmlColumnContext.Detect(text, caret);

@@ -68,7 +68,7 @@ timer = new DispatcherTimer(DispatcherPriority.ContextIdle, dispatcher) { Interv
 }
 internal bool NativeObserversActive { get { return beforeHook != IntPtr.Zero && afterHook != IntPtr.Zero; } }
 internal bool QueryStatus(int command) {
-if (command == 268 || command == 270) { try { ownership?.ObserveCommandStatus(); } catch (Exception) { } }
+if (command == PackageIds.GridInsertCommand || command == PackageIds.GridDataScriptCommand) { try { ownership?.ObserveCommandStatus(); } catch (Exception) { } }
 if (ResultGridMenuSession.IsGenerator(command)) return true;
 bool hadSession = session.HasContext;
 bool enabled = session.QueryStatus(command, menuOwner == IntPtr.Zero);

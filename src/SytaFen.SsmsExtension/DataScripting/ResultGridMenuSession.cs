@@ -54,7 +54,7 @@ Diagnostics.Publish();
 }
 internal bool QueryStatus(int command, bool allowDiscovery = true) {
 if (IsGenerator(command)) return true;
-if (command != 0x10C && command != 0x112 && command != 0x113) return false;
+if (command != PackageIds.GridInsertCommand && command != PackageIds.GridInspectCommand && command != PackageIds.GridSummaryCommand) return false;
 if (allowDiscovery && context == null && State != GridMenuState.CommandRunning) Open();
 try { return State == GridMenuState.Captured && context != null && context.IsCurrent && context.SelectionMatches; }
 catch (Exception error) { Release(GridMenuState.Invalidated, GridInvalidation.Unavailable); Diagnostics.Publish(error); return false; }
@@ -70,7 +70,7 @@ if (!context.SelectionMatches) { Diagnostics.InvalidatedReason = GridInvalidatio
 Diagnostics.InvalidatedReason = GridInvalidation.None; State = GridMenuState.CommandRunning; Diagnostics.StateAfter = State; Diagnostics.Publish(); return context;
 } catch (Exception error) { Release(GridMenuState.Invalidated, Diagnostics.InvalidatedReason == 0 ? GridInvalidation.Unavailable : Diagnostics.InvalidatedReason); Diagnostics.FailurePoisonPrevented = true; Diagnostics.Publish(error); throw; }
 }
-internal static bool IsGenerator(int command) { return command == 0x10B || command == 0x10E; }
+internal static bool IsGenerator(int command) { return command == PackageIds.DataScriptCommand || command == PackageIds.GridDataScriptCommand; }
 internal void Complete(long completedGeneration, bool success) {
 if (completedGeneration != generation) return; Release(success ? GridMenuState.Completed : GridMenuState.Failed,
     success ? GridInvalidation.Completed : State == GridMenuState.Invalidated && Diagnostics.InvalidatedReason != 0 ? Diagnostics.InvalidatedReason : GridInvalidation.CaptureFailed); Diagnostics.FailurePoisonPrevented = !success; Diagnostics.Publish(); }

@@ -30,7 +30,7 @@ namespace SytaFen.SsmsExtension.DataScripting
         private bool observing;
 
         internal static string Latest() { return Volatile.Read(ref latest); }
-        internal static bool Includes(CommandID id) { return id != null && id.Guid == PackageIds.CommandSet && (id.ID == SubmenuId || id.ID == 268 || id.ID == 270); }
+        internal static bool Includes(CommandID id) { return id != null && id.Guid == PackageIds.CommandSet && (id.ID == SubmenuId || id.ID == PackageIds.GridInsertCommand || id.ID == PackageIds.GridDataScriptCommand); }
 
         internal static async Task InitializeAsync(AsyncPackage package)
         {
@@ -63,7 +63,7 @@ namespace SytaFen.SsmsExtension.DataScripting
                 service.AddCommand(CreateCommand(service, delegate { }, owner));
             }
             // Attach the probe to each results command already registered.
-            foreach (var commandId in new[] { SubmenuId, 268, 270 })
+            foreach (var commandId in new[] { SubmenuId, PackageIds.GridInsertCommand, PackageIds.GridDataScriptCommand })
                 if (service.FindCommand(new CommandID(PackageIds.CommandSet, commandId)) is OleMenuCommand command) probe.Attach(service, command);
             return probe;
         }

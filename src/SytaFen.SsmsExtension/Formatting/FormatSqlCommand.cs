@@ -22,7 +22,7 @@ namespace SytaFen.SsmsExtension.Formatting
             this.package = package ?? throw new ArgumentNullException(nameof(package));
             this.editorProvider = editorProvider ?? throw new ArgumentNullException(nameof(editorProvider));
             this.handler = handler ?? throw new ArgumentNullException(nameof(handler));
-            command = new OleMenuCommand(Execute, new CommandID(PackageIds.CommandSet, 259));
+            command = new OleMenuCommand(Execute, new CommandID(PackageIds.CommandSet, PackageIds.FormatSqlCommand));
             command.BeforeQueryStatus += BeforeQueryStatus;
             commandService.AddCommand(command);
         }

@@ -36,7 +36,7 @@ namespace SytaFen.SsmsExtension.Insights
                 () => adapters,
                 SsmsMetadataRuntime.EditorContexts,
                 new ActiveSqlEditorTrace());
-            foreach ((int command, int tab) in new[] { (271, 0), (272, 1), (273, 2) })
+            foreach ((int command, int tab) in new[] { (PackageIds.CodeSearchCommand, 0), (PackageIds.ObjectInspectorCommand, 1), (PackageIds.PerformanceCommand, 2) })
             {
                 OleMenuCommand instance = new(
                     (_, __) => _ = package.JoinableTaskFactory.RunAsync(async () =>

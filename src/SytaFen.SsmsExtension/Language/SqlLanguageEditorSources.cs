@@ -218,7 +218,7 @@ internal static class SqlLanguageMetadata
 	internal static async Task<MetadataSnapshot> EnrichAsync(string text, int caret, MetadataSnapshot snapshot, IMetadataObjectDetailsSource details, CancellationToken cancellation)
 	{
 		if (snapshot == null || snapshot.State == MetadataLoadState.Unavailable ||
-			details == null || text.Length > 500000)
+			details == null || text.Length > SqlQueryModel.MaximumTextLength)
 		{
 			return snapshot;
 		}

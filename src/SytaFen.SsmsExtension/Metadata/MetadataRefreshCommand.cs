@@ -348,7 +348,7 @@ namespace SytaFen.SsmsExtension.Metadata
             this.router = router;
             commandService.AddCommand(new OleMenuCommand(
                 Execute,
-                new CommandID(PackageIds.CommandSet, 257)));
+                new CommandID(PackageIds.CommandSet, PackageIds.MetadataRefreshCommand)));
         }
 
         internal static async Task InitializeAsync(AsyncPackage package)

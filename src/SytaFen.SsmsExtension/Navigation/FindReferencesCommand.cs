@@ -39,7 +39,7 @@ namespace SytaFen.SsmsExtension.Navigation
             this.resolver = resolver ?? throw new ArgumentNullException(nameof(resolver));
             this.dialog = dialog ?? throw new ArgumentNullException(nameof(dialog));
             this.trace = trace ?? DiagnosticsRuntime.ObjectReferences;
-            command = new OleMenuCommand(Execute, new CommandID(PackageIds.CommandSet, 262));
+            command = new OleMenuCommand(Execute, new CommandID(PackageIds.CommandSet, PackageIds.FindReferencesCommand));
             command.BeforeQueryStatus += BeforeQueryStatus;
             commandService.AddCommand(command);
         }

@@ -37,7 +37,7 @@ namespace SytaFen.SsmsExtension.Navigation
 
             command = new OleMenuCommand(Execute, new System.ComponentModel.Design.CommandID(
                 PackageIds.CommandSet,
-                261));
+                PackageIds.GoToObjectCommand));
             command.BeforeQueryStatus += BeforeQueryStatus;
             commandService.AddCommand(command);
         }

@@ -35,7 +35,7 @@ internal sealed class ExpandWildcardsCommand
         this.metadataContext = metadataContext ?? throw new ArgumentNullException(nameof(metadataContext));
         this.snapshots = snapshots ?? throw new ArgumentNullException(nameof(snapshots));
         this.handler = handler ?? throw new ArgumentNullException(nameof(handler));
-        command = new OleMenuCommand(Execute, new CommandID(PackageIds.CommandSet, 260));
+        command = new OleMenuCommand(Execute, new CommandID(PackageIds.CommandSet, PackageIds.ExpandWildcardsCommand));
         command.BeforeQueryStatus += BeforeQueryStatus;
         commandService.AddCommand(command);
     }

@@ -18,9 +18,9 @@ namespace SytaFen.SsmsExtension.SessionRecovery
             this.handler = new SessionRecoveryCommandHandler(
                 SessionRecoveryRuntime.CommandRuntime,
                 new SsmsSessionRecoveryUserInteraction(package));
-            Add(commandService, 263, () => handler.RestoreAsync(CancellationToken.None));
-            Add(commandService, 264, () => handler.SaveAsync(CancellationToken.None));
-            Add(commandService, 265, () => handler.ClearAsync(CancellationToken.None));
+            Add(commandService, PackageIds.RestoreLastSessionCommand, () => handler.RestoreAsync(CancellationToken.None));
+            Add(commandService, PackageIds.SaveSessionNowCommand, () => handler.SaveAsync(CancellationToken.None));
+            Add(commandService, PackageIds.ClearSavedSessionCommand, () => handler.ClearAsync(CancellationToken.None));
         }
 
         internal static async Task InitializeAsync(AsyncPackage package)

@@ -579,7 +579,7 @@ namespace SytaFen.Core.Metadata.Caching
         }
 
         private static int GetDetailItemCount(MetadataObjectDetails details)
-        { return checked(5 + details.Columns.Count + details.Parameters.Count); }
+        { return checked(DetailEntryItemCost + details.Columns.Count + details.Parameters.Count); }
 
         private sealed class MetadataDetailCacheKey : IEquatable<MetadataDetailCacheKey>
         {
