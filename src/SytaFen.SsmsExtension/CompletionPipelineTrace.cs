@@ -390,11 +390,11 @@ internal sealed class CompletionPipelineTrace
     private static string NormalizeLabel(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return "unknown";
-        var value2 = value!;
-        var builder = new StringBuilder(Math.Min(value2.Length, 40));
-        for (var i = 0; i < value2.Length && builder.Length < 40; i++)
+        var text = value!;
+        var builder = new StringBuilder(Math.Min(text.Length, 40));
+        for (var i = 0; i < text.Length && builder.Length < 40; i++)
         {
-            var c = char.ToLowerInvariant(value2[i]);
+            var c = char.ToLowerInvariant(text[i]);
             if (c is >= 'a' and <= 'z' or >= '0' and <= '9' or '-') builder.Append(c);
         }
         return builder.Length == 0 ? "unknown" : builder.ToString();

@@ -52,12 +52,12 @@ namespace SytaFen.Core.Context
             string login,
             string effectiveUser)
         {
-            var normalizedServer = Normalize(server, out var isMalformed);
+            var normalizedServer = Normalize(server, out var serverMalformed);
             var normalizedDatabaseIdentifier = Normalize(databaseIdentifier, out var identifierMalformed);
             var normalizedDatabaseName = Normalize(databaseName, out var nameMalformed);
             var normalizedLogin = Normalize(login, out var loginMalformed);
-            var normalizedUser = Normalize(effectiveUser, out var fieldMalformed);
-            var hasMalformedField = isMalformed || identifierMalformed || nameMalformed || loginMalformed || fieldMalformed;
+            var normalizedUser = Normalize(effectiveUser, out var userMalformed);
+            var hasMalformedField = serverMalformed || identifierMalformed || nameMalformed || loginMalformed || userMalformed;
 
             var availability = hasMalformedField
                 ? MetadataAvailability.MalformedHostContext

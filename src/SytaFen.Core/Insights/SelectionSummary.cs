@@ -26,7 +26,7 @@ public sealed class ColumnSummary
 
 public static class SelectionSummary
 {
-  static readonly string[] IntegralTypes = { "tinyint", "smallint", "int", "bigint", "decimal", "numeric", "money", "smallmoney", "real", "float" };
+  static readonly string[] NumericTypes = { "tinyint", "smallint", "int", "bigint", "decimal", "numeric", "money", "smallmoney", "real", "float" };
 
   public static IReadOnlyList<ColumnSummary> Calculate(GridSnapshot snapshot, CancellationToken token = default)
   {
@@ -35,7 +35,7 @@ public static class SelectionSummary
     for (int column = 0; column < snapshot.Columns.Count; column++)
     {
       var scriptColumn = snapshot.Columns[column];
-      bool numeric = Array.IndexOf(IntegralTypes, scriptColumn.Type) >= 0;
+      bool numeric = Array.IndexOf(NumericTypes, scriptColumn.Type) >= 0;
       bool floating = scriptColumn.Type == "real" || scriptColumn.Type == "float";
       var summary = new ColumnSummary { Column = scriptColumn.Name, Type = scriptColumn.Type, Count = snapshot.RowCount, Numeric = numeric };
       var distinct = new HashSet<string>(StringComparer.Ordinal);

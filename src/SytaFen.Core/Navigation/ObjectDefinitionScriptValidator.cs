@@ -65,12 +65,12 @@ namespace SytaFen.Core.Navigation
                 expectedSchema!,
                 expectedName!);
 
-            bool tableBatchAlterPreferred = ModuleDefinitionAlterTransformer.ShouldOpenAsAlter(expectedKind);
+            bool moduleDeclarationPreferred = ModuleDefinitionAlterTransformer.ShouldOpenAsAlter(expectedKind);
             TableDefinitionAnalysis? tableAnalysis = expectedKind == MetadataObjectKind.Table
                 ? TableDefinitionAnalysis.Analyze(fragment as TSqlScript, expectedSchema!, expectedName!)
                 : null;
 
-            string rejectionReason = tableBatchAlterPreferred
+            string rejectionReason = moduleDeclarationPreferred
                 ? RejectionFor(moduleAnalysis, visitor)
                 : tableAnalysis != null
                     ? RejectionFor(tableAnalysis)
@@ -89,23 +89,23 @@ namespace SytaFen.Core.Navigation
                 moduleAnalysis.MatchingDeclarationCount,
                 moduleAnalysis.NestedCreateStatementCount,
                 moduleAnalysis.MatchingModuleKind,
-                tableBatchAlterPreferred
+                moduleDeclarationPreferred
                     ? moduleAnalysis.DetectedObjectKind
                     : tableAnalysis?.DetectedObjectKind ?? visitor.DetectedObjectKind,
                 expectedKind,
-                tableBatchAlterPreferred ? moduleAnalysis.ObjectKindMatch : tableAnalysis?.ObjectKindMatch ?? visitor.ObjectKindMatch,
-                tableBatchAlterPreferred ? moduleAnalysis.SchemaPresent : tableAnalysis?.SchemaPresent ?? visitor.SchemaPresent,
-                tableBatchAlterPreferred ? moduleAnalysis.SchemaMatch : tableAnalysis?.SchemaMatch ?? visitor.SchemaMatch,
-                tableBatchAlterPreferred ? moduleAnalysis.NameMatch : tableAnalysis?.NameMatch ?? visitor.NameMatch,
-                tableBatchAlterPreferred ? moduleAnalysis.CreateFormDetected : tableAnalysis?.CreateFormDetected ?? visitor.CreateFormDetected,
-                tableBatchAlterPreferred ? moduleAnalysis.AlterFormDetected : visitor.AlterFormDetected,
+                moduleDeclarationPreferred ? moduleAnalysis.ObjectKindMatch : tableAnalysis?.ObjectKindMatch ?? visitor.ObjectKindMatch,
+                moduleDeclarationPreferred ? moduleAnalysis.SchemaPresent : tableAnalysis?.SchemaPresent ?? visitor.SchemaPresent,
+                moduleDeclarationPreferred ? moduleAnalysis.SchemaMatch : tableAnalysis?.SchemaMatch ?? visitor.SchemaMatch,
+                moduleDeclarationPreferred ? moduleAnalysis.NameMatch : tableAnalysis?.NameMatch ?? visitor.NameMatch,
+                moduleDeclarationPreferred ? moduleAnalysis.CreateFormDetected : tableAnalysis?.CreateFormDetected ?? visitor.CreateFormDetected,
+                moduleDeclarationPreferred ? moduleAnalysis.AlterFormDetected : visitor.AlterFormDetected,
                 rejectionReason,
-                tableBatchAlterPreferred ? moduleAnalysis.TopLevelDeclarationCount : tableAnalysis?.PrimaryObjectDeclarationCount ?? visitor.CreateStatementCount,
-                tableBatchAlterPreferred ? moduleAnalysis.MatchingDeclarationCount : tableAnalysis?.MatchingPrimaryObjectCount ?? (string.Equals(rejectionReason, "none", StringComparison.Ordinal) ? 1 : 0),
+                moduleDeclarationPreferred ? moduleAnalysis.TopLevelDeclarationCount : tableAnalysis?.PrimaryObjectDeclarationCount ?? visitor.CreateStatementCount,
+                moduleDeclarationPreferred ? moduleAnalysis.MatchingDeclarationCount : tableAnalysis?.MatchingPrimaryObjectCount ?? (string.Equals(rejectionReason, "none", StringComparison.Ordinal) ? 1 : 0),
                 tableAnalysis?.AuxiliaryCreateCount ?? 0,
                 tableAnalysis?.AuxiliaryAlterCount ?? 0,
                 tableAnalysis?.UnrelatedPrimaryObjectCount ?? 0,
-                tableBatchAlterPreferred
+                moduleDeclarationPreferred
                     ? "module-declaration"
                     : tableAnalysis != null
                         ? "table-primary-with-companions"

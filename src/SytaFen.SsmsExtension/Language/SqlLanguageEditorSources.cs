@@ -33,15 +33,15 @@ internal sealed class SqlEditorSignature : ISignature
 		this.Content = info.Content;
 		this.Documentation = info.Help;
 		int index = info.Name.Length + 1;
-		var Parameters = new List<IParameter>();
+		var parameters = new List<IParameter>();
 		foreach (string name in info.Parameters)
 		{
-			Parameters.Add(new SqlEditorParameter(this, name, new Span(index, name.Length)));
+			parameters.Add(new SqlEditorParameter(this, name, new Span(index, name.Length)));
 			index += name.Length + 2;
 		}
 
-		this.Parameters = new ReadOnlyCollection<IParameter>(Parameters);
-		this.CurrentParameter = Parameters.Count == 0 ? null : Parameters[Math.Min(info.ActiveParameter, Parameters.Count - 1)];
+		this.Parameters = new ReadOnlyCollection<IParameter>(parameters);
+		this.CurrentParameter = parameters.Count == 0 ? null : parameters[Math.Min(info.ActiveParameter, parameters.Count - 1)];
 	}
 
 	public ITrackingSpan ApplicableToSpan { get; }
