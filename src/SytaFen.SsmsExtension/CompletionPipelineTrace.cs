@@ -53,8 +53,7 @@ internal sealed class CompletionPipelineTrace
     {
         lock (gate)
         {
-            var eventId = ++nextEventId;
-            latest = MutableSnapshot.Create(eventId);
+            latest = MutableSnapshot.Create(++nextEventId);
             latest.Stage = "native-trigger-requested";
             latest.TriggerReason = (casingEditApplied || invokeCurrentSnapshot
                 ? CompletionTriggerReason.Invoke

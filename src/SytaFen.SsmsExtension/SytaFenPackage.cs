@@ -163,8 +163,7 @@ namespace SytaFen.SsmsExtension
             try
             {
                 if (activeConnectionProvider == null) return ConnectionContextInfo.Unavailable();
-                var activeConnection = activeConnectionProvider();
-                return ReadActiveConnection(activeConnection);
+                return ReadActiveConnection(activeConnectionProvider());
             }
             catch (Exception exception)
             {

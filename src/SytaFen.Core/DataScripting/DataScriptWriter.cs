@@ -133,7 +133,7 @@ public static class GridInsertMapping
         if(result.Count==0)throw new ArgumentException(UiText.Get("Generator.SelectSupportedColumn"));
         return result.AsReadOnly();
     }
-    public static object? Value(GridSnapshot grid,int row,int ordinal)=>ordinal==-1?DBNull.Value:(object?)grid.Value(row,ordinal);
+    public static object? Value(GridSnapshot grid,int row,int ordinal)=>ordinal==-1?DBNull.Value:grid.Value(row,ordinal);
 }
 
 public sealed class GridScriptTargets
@@ -224,7 +224,7 @@ public sealed class GridSnapshot
     }
     public int ResultSetIndex{get;}public IReadOnlyList<ScriptColumn> Columns{get;}public int RowCount=>rows.Length;
     public object? Value(int row,int column)=>Clone(rows[row][column]);
-    static object? Clone(object? value)=>value is byte[] b?(object)b.Clone():value;
+    static object? Clone(object? value)=>value is byte[] b?b.Clone():value;
     public static string TruncationNote=>UiText.Get("Grid.Truncation");
 }
 public sealed class DataScriptException:InvalidOperationException

@@ -42,8 +42,7 @@ namespace SytaFen.Core.Language
                 var definition=Completion.SqlFunctionCatalog.Find(name);
                 if(definition!=null)
                 {
-                    string display=name;
-                    return new SqlSignatureInfo(display,definition.Parameters.Length==0?Array.Empty<string>():definition.Parameters.Split(',').Select(p=>p.Trim()),open[o].Item2,tokens[id].Offset,definition.ReturnType);
+                    return new SqlSignatureInfo(name,definition.Parameters.Length==0?Array.Empty<string>():definition.Parameters.Split(',').Select(p=>p.Trim()),open[o].Item2,tokens[id].Offset,definition.ReturnType);
                 }
                 var info=MetadataSignature(metadata,procedures,name,open[o].Item2,tokens[id].Offset);
                 if(info!=null)return info;

@@ -119,7 +119,7 @@ namespace SytaFen.SsmsExtension.Formatting
             caretPosition = currentCaret.Position;
             if(view.Selection.IsEmpty) { selection = new SqlTextSpan(caretPosition, 0); return; }
             var current = view.Selection.StreamSelectionSpan.SnapshotSpan.TranslateTo(snapshot, SpanTrackingMode.EdgeInclusive);
-            var span = current.Start; selection = new SqlTextSpan(span.Position, current.Length);
+            selection = new SqlTextSpan(current.Start.Position, current.Length);
         }
 
         public bool IsReadOnly { get { return !view.Roles.Contains(PredefinedTextViewRoles.Editable); } }

@@ -112,7 +112,7 @@ internal sealed class SqlQuickInfoSource : IAsyncQuickInfoSource, IDisposable
 		try
 		{
 			await Microsoft.VisualStudio.Shell.ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
-			if (!((IPropertyOwner)session.TextView).Properties.TryGetProperty(typeof(SqlLanguageEditor), out SqlLanguageEditor state))
+			if (!session.TextView.Properties.TryGetProperty(typeof(SqlLanguageEditor), out SqlLanguageEditor state))
 			{
 				return null;
 			}
@@ -159,7 +159,7 @@ internal sealed class SqlIssueTagger : ITagger<ErrorTag>, IDisposable
 
 	void Attach()
 	{
-		if (this.state == null && ((IPropertyOwner)this.view).Properties.TryGetProperty(typeof(SqlLanguageEditor), out this.state))
+		if (this.state == null && this.view.Properties.TryGetProperty(typeof(SqlLanguageEditor), out this.state))
 		{
 			this.state.Changed += this.Updated;
 		}

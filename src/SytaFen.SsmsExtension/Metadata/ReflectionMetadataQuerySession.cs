@@ -583,11 +583,9 @@ namespace SytaFen.SsmsExtension.Metadata
                         cancellationToken);
                 }
 
-                var taskReader = executeReaderAsync.Invoke(
+                var reader = AwaitTaskResult(executeReaderAsync.Invoke(
                     command,
-                    new object[] { cancellationToken });
-                var reader = AwaitTaskResult(
-                    taskReader);
+                    new object[] { cancellationToken }));
                 if (queryKind == MetadataQueryKind.ProcedureSignatures)
                 {
                     this.procedureQueryTrace.RecordExecuteReaderReturned(

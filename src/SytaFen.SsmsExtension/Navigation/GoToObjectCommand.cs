@@ -484,11 +484,10 @@ namespace SytaFen.SsmsExtension.Navigation
                     }
                     try
                     {
-                        var outcome = await openDefinition(selectedItem.NavigationTarget, cancellationToken)
+                        return await openDefinition(selectedItem.NavigationTarget, cancellationToken)
                             .ConfigureAwait(false) == ObjectNavigationOutcome.OpenedDefinition
                             ? ObjectPickerExecutionOutcome.CloseWindow
                             : ObjectPickerExecutionOutcome.KeepWindowOpen;
-                        return outcome;
                     }
                     catch (System.OperationCanceledException)
                     {

@@ -49,8 +49,7 @@ internal sealed class ExpandWildcardsCommand
             throw new InvalidOperationException("The SSMS menu command service is unavailable.");
         }
 
-        object textManagerValue = await package.GetServiceAsync(typeof(SVsTextManager));
-        IVsTextManager textManager = textManagerValue as IVsTextManager;
+        IVsTextManager textManager = await package.GetServiceAsync(typeof(SVsTextManager)) as IVsTextManager;
         IComponentModel componentModel = await package.GetServiceAsync(typeof(SComponentModel)) as IComponentModel;
         IVsEditorAdaptersFactoryService adapters = componentModel?.GetService<IVsEditorAdaptersFactoryService>();
         ITextUndoHistoryRegistry undoRegistry = componentModel?.GetService<ITextUndoHistoryRegistry>() ?? throw new InvalidOperationException("The SSMS text undo service is unavailable.");
