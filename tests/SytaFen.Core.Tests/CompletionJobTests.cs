@@ -195,6 +195,28 @@ namespace SytaFen.Core.Tests
             Assert.Equal(new[] { "OrderId", "CustomerId", "OrderDate" }, columns.Suggestions.Select(item => item.InsertText));
         }
 
+        [Fact]
+        public async Task DisposeCancelsAnAnalysisThatIsStillWaiting()
+        {
+            var analysis = new SqlDocumentAnalysisService(new ScriptDomSqlParser(), new CancelOnlyDelay(), TimeSpan.FromMinutes(1));
+            var pending = analysis.UpdateDocumentAsync("SELECT 1", 1, CancellationToken.None);
+
+            await Task.Run(() => analysis.Dispose());
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => pending);
+        }
+
+        // A delay that ends only by cancellation, finishing its awaiter on the cancelling thread as Task.Delay does on .NET Framework.
+        private sealed class CancelOnlyDelay : IAsyncDelay
+        {
+            public Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken)
+            {
+                var done = new TaskCompletionSource<bool>();
+                cancellationToken.Register(() => done.TrySetCanceled(cancellationToken));
+                return done.Task;
+            }
+        }
+
         private static MetadataSnapshot Snapshot() => new MetadataSnapshot(Stamp, MetadataLoadState.Available,
             new[] { new MetadataSchema(1, "dbo") },
             new[]

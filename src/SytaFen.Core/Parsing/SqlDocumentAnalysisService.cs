@@ -146,14 +146,13 @@ namespace SytaFen.Core.Parsing
                 disposed = true;
                 pending = pendingCancellation;
                 pendingCancellation = null;
+                if (pending != null)
+                {
+                    pending.Cancel();
+                }
             }
 
             shutdown.Cancel();
-            if (pending != null)
-            {
-                pending.Cancel();
-            }
-
             shutdown.Dispose();
         }
 
