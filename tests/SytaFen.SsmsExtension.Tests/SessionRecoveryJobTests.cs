@@ -82,6 +82,22 @@ namespace SytaFen.SsmsExtension.Tests
             Assert.Equal("SELECT 1;", Assert.Single(loaded.Session.Tabs).SqlText);
         }
 
+        [Fact]
+        public void ValidPrimaryLoadsWhileTheBackupCannotBeRead()
+        {
+            var repository = Repository();
+            repository.Save(new[] { Tab("a", "SELECT 1;") }, DateTimeOffset.UtcNow);
+            repository.Save(new[] { Tab("a", "SELECT 2;") }, DateTimeOffset.UtcNow);
+
+            using (new FileStream(PrimaryPath + ".bak", FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                var loaded = repository.Load();
+
+                Assert.False(loaded.UsedBackup);
+                Assert.Equal("SELECT 2;", Assert.Single(loaded.Session.Tabs).SqlText);
+            }
+        }
+
         [Theory]
         [InlineData("x", "SELECT 9;", "srv", "", false)]        // same tab id
         [InlineData("y", "SELECT 1;", "SRV", "", false)]        // same text, same server

@@ -301,7 +301,8 @@ namespace SytaFen.Core.SessionRecovery
             try
             {
                 primary = fileStore.ReadPrimary();
-                backup = fileStore.ReadBackup();
+                try { backup = fileStore.ReadBackup(); }
+                catch (Exception) when (primary != null) { backup = null; }
             }
             catch (Exception exception)
             {
